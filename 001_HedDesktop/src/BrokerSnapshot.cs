@@ -1,0 +1,9 @@
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text.Json;
+using RecoveredHed.Core;
+namespace HedDesktop;
+/// <summary>
+/// Equity is 0 unless supplied.
+/// </summary>
+sealed record BrokerSnapshot(bool Connected,decimal UserId,double Balance,double Profit,double FreeMargin,double Credit,QuoteFields? Quote,DateTime? QuoteReceivedAt,string Error,double LoginSeconds,double Equity=0);

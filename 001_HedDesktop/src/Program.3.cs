@@ -1,0 +1,12 @@
+static class ApplicationConfiguration
+{
+    /// <summary>
+    /// Call before any form exists; text rendering cannot change afterwards.
+    /// </summary>
+    public static void Initialize()
+    {
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+        Application.SetHighDpiMode(HighDpiMode.SystemAware);
+    }
+}
