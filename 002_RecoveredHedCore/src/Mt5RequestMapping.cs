@@ -241,11 +241,11 @@ public static class OrphanScanPolicy
    public static bool IsDue(DateTime now, DateTime lastScan) => (now - lastScan).TotalSeconds >= 30;
 
    public static bool IsUntrackedMagicCandidate(
-      long ticket, IReadOnlySet<long> tracked, DateTime now, DateTime openedAt)
+      long ticket, ISet<long> tracked, DateTime now, DateTime openedAt)
       => ticket != 0 && tracked.Contains(ticket) == false && (now - openedAt).TotalSeconds >= 30;
 
    public static bool IsRecentlyOpenedCandidate(
-      long ticket, IReadOnlySet<long> previousTickets, bool matchesFilter, DateTime now, DateTime openedAt)
+      long ticket, ISet<long> previousTickets, bool matchesFilter, DateTime now, DateTime openedAt)
       => ticket != 0
          && previousTickets.Contains(ticket) == false
          && matchesFilter

@@ -5,17 +5,6 @@ namespace RecoveredHed.Core;
 /// value stored or compared as an integer.
 /// </summary>
 public enum PairOutcome { MissingBoth, HostOnly, HedgeOnly, BothReported }
-public enum RecoveryOutcome
-{
-    Retry,
-    CloseReported,
-    OrderAbsent,
-    AdapterUnavailableAfterProbe,
-    ProbeExhausted,
-    ForceRetry,
-    ForceRetryExhausted
-}
-public enum RecoveryEnqueueResult { Enqueued, EnqueuedOverThreshold, Duplicate, AtCapacity }
 public enum AutomaticCloseReason { None, Profit, Loss }
 public enum PairCloseOutcome
 {

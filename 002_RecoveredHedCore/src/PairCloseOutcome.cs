@@ -8,7 +8,7 @@ public static class PairCloseOutcomeFlow
     /// <summary>
     /// Records the close value of each reported leg, tries a synchronous recovery for a missing one
     /// and queues it if that also fails. Save, notify and refresh run once on every path except
-    /// Deferred and BothMissing.
+    /// Deferred and NoReports.
     /// </summary>
     public static async Task<PairCloseOutcomeResult<T>> ProcessAsync<T>(
         PairCloseResult<T> result,
@@ -42,7 +42,7 @@ public static class PairCloseOutcomeFlow
             {
                 pause(300);
             }
-            return new(PairCloseOutcome.BothMissing, null, null);
+            return new(PairCloseOutcome.NoReports, null, null);
         }
 
         var outcome = PairCloseOutcome.BothReported;
