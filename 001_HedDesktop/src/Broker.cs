@@ -98,7 +98,7 @@ internal static class BrokerHealth
         BrokerSnapshot current,
         bool connected,
         Func<BrokerAccountValues> readAccount,
-        string? subscriptionWarning)
+        string? subscriptionWarning = null)
     {
         if(!connected)
             return Unavailable(current,"服务器连接已断开，请重新登录");
@@ -111,7 +111,7 @@ internal static class BrokerHealth
                 !double.IsFinite(account.Equity))
                 throw new InvalidDataException("账户金额不是有效数值");
             return current with{Connected=true,Balance=account.Balance,Credit=account.Credit,
-                Profit=account.Profit,FreeMargin=account.FreeMargin,Equity=account.Equity,Error=subscriptionWarning};
+                Profit=account.Profit,FreeMargin=account.FreeMargin,Equity=account.Equity,Error=subscriptionWarning??""};
         }
         catch(Exception exception)
         {

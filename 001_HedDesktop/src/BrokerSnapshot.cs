@@ -6,4 +6,4 @@ namespace HedDesktop;
 /// <summary>
 /// Equity is 0 unless supplied.
 /// </summary>
-sealed record BrokerSnapshot(bool Connected,decimal UserId,double Balance,double Profit,double FreeMargin,double Credit,QuoteFields? Quote,DateTime? QuoteReceivedAt,string Error,double LoginSeconds,double Equity=0);
+sealed record BrokerSnapshot(bool Connected,decimal UserId,double Balance,double Profit,double FreeMargin,double Credit,QuoteFields? Quote,DateTime? QuoteReceivedAt,string Error="",double LoginSeconds=0,double Equity=0);

@@ -47,7 +47,7 @@ internal static class LicenseRuntime {
         }
         try {
             var r = c is null
-                ? new HedLauncher.LicenseValidation("not_activated", serverTimeMs: 0)
+                ? new HedLauncher.LicenseValidation("not_activated", ServerTime: 0)
                 : await HedLauncher.LicenseService.CheckDetailsAsync(c, false);
             lock (Sync) {
                 // Without this check a slow, older answer could overwrite the state set by Use.
@@ -55,7 +55,7 @@ internal static class LicenseRuntime {
             }
         } catch (Exception ex) when (HedLauncher.LicenseService.IsServiceFailure(ex)) {
             lock (Sync) {
-                if (generation == revision) State.Apply(new("service_error", serverTimeMs: 0));
+                if (generation == revision) State.Apply(new("service_error", ServerTime: 0));
             }
         } finally {
             // Reset in finally so a failed check does not block all later refreshes.
@@ -68,7 +68,7 @@ internal static class LicenseRuntime {
         double now = 0;
         var state = new LicenseAccessState(() => now);
         if (state.Allowed) throw new InvalidOperationException("未激活不应放行");
-        state.Apply(new("active", accessUntilSec: 1060, serverTimeMs: 1000));
+        state.Apply(new("active", ExpiresAt: 1060, ServerTime: 1000));
         // 1060 s after the epoch is 00:17 UTC, shown as 08:17 in UTC+8.
         if (state.ExpiryLabel != "到期时间: 1970-01-01 08:17")
             throw new InvalidOperationException("到期时间未按北京时间显示");
@@ -77,33 +77,33 @@ internal static class LicenseRuntime {
         now = 60;
         if (state.Allowed) throw new InvalidOperationException("到期仍可用");
         foreach (var status in new[] { "invalid_license", "not_activated", "expired", "suspended", "revoked", "product_disabled", "service_error", "device_limit" }) {
-            state.Apply(new("active", serverTimeMs: 1000));
+            state.Apply(new("active", ServerTime: 1000));
             state.Apply(new(status));
             if (state.Allowed) throw new InvalidOperationException("授权异常仍放行: " + status);
         }
-        state.Apply(new("active", serverTimeMs: 1000));
+        state.Apply(new("active", ServerTime: 1000));
         now += 90;
         if (state.Allowed) throw new InvalidOperationException("长时间无在线验证仍放行");
         state.Apply(new("active"));
         if (state.Allowed) throw new InvalidOperationException("缺少服务端时间仍放行");
-        state.Apply(new("active", serverTimeMs: 1000));
+        state.Apply(new("active", ServerTime: 1000));
         if (!state.Allowed) throw new InvalidOperationException("重新验证未恢复");
         if (state.ExpiryLabel != "到期时间: 永久")
             throw new InvalidOperationException("永久授权显示错误");
         now = 0;
         // A 20 s request shortens the window: access is expected to hold until 39 s and expire at
         // 40 s, not 60 s.
-        state.Apply(new("active", accessUntilSec: 1060, serverTimeMs: 1000, requestDurationSec: 20));
+        state.Apply(new("active", ExpiresAt: 1060, ServerTime: 1000, RequestSeconds: 20));
         now = 39;
         if (!state.Allowed) throw new InvalidOperationException("有效请求耗时计算错误");
         now = 40;
         if (state.Allowed || state.Status != "expired")
             throw new InvalidOperationException("请求耗时延长了授权有效期");
-        state.Apply(new("active", serverTimeMs: 1000, requestDurationSec: 100));
+        state.Apply(new("active", ServerTime: 1000, RequestSeconds: 100));
         if (state.Allowed) throw new InvalidOperationException("过慢响应仍恢复有效窗口");
         // NaN, infinite and negative durations must all block access.
         foreach (var duration in new[] { double.NaN, double.PositiveInfinity, -1 }) {
-            state.Apply(new("active", serverTimeMs: 1000, requestDurationSec: duration));
+            state.Apply(new("active", ServerTime: 1000, RequestSeconds: duration));
             if (state.Allowed) throw new InvalidOperationException("无效请求耗时仍放行");
         }
     }

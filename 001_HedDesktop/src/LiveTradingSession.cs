@@ -48,7 +48,7 @@ internal sealed class LiveTradingSession : ITradingSession, IDisposable
     /// A pair needs recovery if either leg is mid-transition, or if exactly one leg is Open. For
     /// example, Host Open with Hedge NotSent counts as pending.
     /// </summary>
-    static bool Pending(LivePairRecord pair) => new[] { pair.Host, pair.Hedge }.Any(l => l.Phase is LivePhase.Sending or LivePhase.PartialOpen or LivePhase.Uncertain or LivePhase.Closing)
+    static bool Pending(LivePairRecord pair) => new[] { pair.Host, pair.Hedge }.Any(l => l.Phase is LivePhase.Sending or LivePhase.Partial or LivePhase.Uncertain or LivePhase.Closing)
         || (pair.Host.Phase == LivePhase.Open) != (pair.Hedge.Phase == LivePhase.Open);
     public int PendingRecoveryCount { get { lock (sync) return records.Count(Pending); } }
     public bool HasPendingRecovery => PendingRecoveryCount > 0;
@@ -60,7 +60,7 @@ internal sealed class LiveTradingSession : ITradingSession, IDisposable
         lock (sync) return records.Where(pair => pair.Host.Phase is LivePhase.NotSent or LivePhase.Closed && pair.Hedge.Phase is LivePhase.NotSent or LivePhase.Closed
             && (pair.Host.Phase == LivePhase.Closed || pair.Hedge.Phase == LivePhase.Closed)).ToArray();
     }
-    public IReadOnlyList<PendingTrade> PendingTrades { get { lock (sync) return records.SelectMany(p => new[] { p.Host, p.Hedge }.Where(l => l.Phase is LivePhase.Sending or LivePhase.PartialOpen or LivePhase.Uncertain or LivePhase.Closing)
+    public IReadOnlyList<PendingTrade> PendingTrades { get { lock (sync) return records.SelectMany(p => new[] { p.Host, p.Hedge }.Where(l => l.Phase is LivePhase.Sending or LivePhase.Partial or LivePhase.Uncertain or LivePhase.Closing)
         .Select(l => new PendingTrade(p.Id, l.Host, l.Symbol, l.Phase, l.Magic, l.Error))).ToArray(); } }
     public LiveTradingSession(SimulationSession quotes, Func<DesktopSettings> settings, Func<IExecutionBroker?> host, Func<IExecutionBroker?> hedge, string path, Func<DateTime>? clock = null)
     {
@@ -113,7 +113,7 @@ internal sealed class LiveTradingSession : ITradingSession, IDisposable
             // Fills within 1e-8 lots count as full. A partial fill returns null, so the scheduler
             // treats the leg as failed.
             bool full = Math.Abs(order.Lots - leg.Requested) <= .00000001;
-            SetLeg(id, leg with { Phase = full ? LivePhase.Open : LivePhase.PartialOpen, Order = order, Error = full ? "" : "实际成交手数与请求不同" });
+            SetLeg(id, leg with { Phase = full ? LivePhase.Open : LivePhase.Partial, Order = order, Error = full ? "" : "实际成交手数与请求不同" });
             return full ? order : null;
         } catch (Exception error) { SetLeg(id, leg with { Phase = LivePhase.Uncertain, Error = Error(error) }); return null; }
     }
@@ -157,7 +157,7 @@ internal sealed class LiveTradingSession : ITradingSession, IDisposable
             // reconciliation uses to find it.
             LiveLeg NewLeg(bool isHost) => new(isHost, (isHost ? hostBroker : hedgeBroker)()!.Identity, isHost ? cfg.HostSymbol : cfg.HedgeSymbol, (isHost ? direction == 0 : direction != 0) ? 1 : 0, RandomNumberGenerator.GetInt32(1, int.MaxValue), lots, LivePhase.NotSent, null, "");
             Func<int, Task<BrokerOrderRow?>> first, second;
-            Set(new LivePairRecord(id, cfg.Symbol, direction, clock(), SpreadConfiguration.From(cfg), cfg.Slot.AutoExitCalculation, cfg.PointsExit, lots, NewLeg(true), NewLeg(false), 0, false, (double?)cfg.Slot.EntryThreshold, (double?)cfg.Slot.ProfitThreshold, UnitMode: cfg.HostAccount.UnitMode, HedgeUnitMode: cfg.HedgeAccount.UnitMode));
+            Set(new LivePairRecord(id, cfg.Symbol, direction, clock(), SpreadConfiguration.From(cfg), cfg.Slot.AutoExitCalculation, cfg.PointsExit, lots, NewLeg(true), NewLeg(false), 0, false, (double?)cfg.Slot.EntryThreshold, (double?)cfg.Slot.ProfitThreshold, HostUnit: cfg.HostAccount.UnitMode, HedgeUnit: cfg.HedgeAccount.UnitMode));
             first = _ => SendLeg(id, true); second = _ => SendLeg(id, false);
             await PairSendScheduler.SendAsync(mode, direction, first, second); Initialize(id); var result = Find(id);
             // If one leg filled and the other was never sent, the filled leg is closed so no
@@ -172,7 +172,7 @@ internal sealed class LiveTradingSession : ITradingSession, IDisposable
     }
     async Task CloseLeg(string id, bool host)
     {
-        // Only legs holding an order in Open or PartialOpen are closed. Legs already in transition
+        // Only legs holding an order in Open or Partial are closed. Legs already in transition
         // are skipped so no close is sent twice.
         var leg = Leg(id, host); if (leg.Phase is LivePhase.NotSent or LivePhase.Closed) return; var order = leg.Order; if (order is null || leg.Phase is LivePhase.Sending or LivePhase.Uncertain or LivePhase.Closing) return;
         var broker = Broker(leg); if (!broker.Trading.Allowed) throw new InvalidOperationException(broker.Trading.Reason);
@@ -185,7 +185,7 @@ internal sealed class LiveTradingSession : ITradingSession, IDisposable
             SetLeg(id, leg with { Phase = LivePhase.Closed, Error = "", Order = receipt with { Ticket = order.Ticket, OpenPrice = order.OpenPrice, OpenTime = order.OpenTime, Lots = order.Lots } });
         } catch (Exception error) { SetLeg(id, leg with { Phase = LivePhase.Uncertain, Error = Error(error) }); }
     }
-    public async Task<string> CloseAsync(SimPair pair, bool profitOnly, string? note = null)
+    public async Task<string> CloseAsync(SimPair pair, bool profitOnly = false, string? note = null)
     {
         if (!await gate.WaitAsync(0)) return "真实交易请求仍在处理中";
         Interlocked.Exchange(ref inFlight, 1);
@@ -221,7 +221,7 @@ internal sealed class LiveTradingSession : ITradingSession, IDisposable
             {
                 var leg = Leg(pair.Id, isHost); if (leg.Phase is LivePhase.NotSent or LivePhase.Closed) continue; var broker = Broker(leg);
                 var opened = (await broker.ReadOpenedAsync()).Where(o => o.Symbol == leg.Symbol && o.Magic == leg.Magic && o.Kind == leg.Direction && (leg.Order is null || o.Ticket == leg.Order.Ticket)).ToArray();
-                if (opened.Length == 1) SetLeg(pair.Id, leg with { Order = opened[0], Phase = Math.Abs(opened[0].Lots - leg.Requested) <= .00000001 ? LivePhase.Open : LivePhase.PartialOpen, Error = "" });
+                if (opened.Length == 1) SetLeg(pair.Id, leg with { Order = opened[0], Phase = Math.Abs(opened[0].Lots - leg.Requested) <= .00000001 ? LivePhase.Open : LivePhase.Partial, Error = "" });
                 else if (opened.Length == 0) { var closed = await broker.FindClosedAsync(leg.Order?.Ticket ?? 0, leg.Magic, leg.Symbol, pair.Created);
                     // A leg counts as closed only when the history record matches it in every
                     // field. Anything less marks it Uncertain, and it is never resent
@@ -260,7 +260,7 @@ internal sealed class LiveTradingSession : ITradingSession, IDisposable
     /// the leg is still open.
     /// </summary>
     static SimOrder ToOrder(LiveLeg leg) { var value = leg.Order; return new SimOrder(value?.Ticket ?? 0, leg.Direction, value?.Lots ?? 0, value?.OpenPrice ?? 0, leg.Phase == LivePhase.NotSent ? 0 : leg.Phase == LivePhase.Closed ? value?.ClosePrice : null)
-    { Platform = value?.Platform ?? OrderPlatform.Unknown, Symbol = leg.Symbol, OpenedAt = value?.OpenTime ?? DateTime.MinValue, ClosedAt = value?.CloseTime }; }
+    { Platform = (OrderPlatform?)value?.Platform ?? OrderPlatform.Unknown, Symbol = leg.Symbol, OpenedAt = value?.OpenTime ?? DateTime.MinValue, ClosedAt = value?.CloseTime }; }
     /// <summary>
     /// Single throws unless exactly one leg on the connected account holds this ticket.
     /// </summary>

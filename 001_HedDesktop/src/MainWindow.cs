@@ -884,7 +884,7 @@ sealed class MainWindow : Form
     {
         if (spreadHistory is null)
         { AddLog("点差历史存储当前不可用，请检查文件权限后重启程序"); return; }
-        using SpreadChartWindow window = new(date => spreadHistory?.Load(SpreadSeries, date) ?? [], true);
+        using SpreadChartWindow window = new(date => spreadHistory?.Load(SpreadSeries, date) ?? []);
         window.ShowDialog(this);
     }
     void ShowAccount(bool isHedge)
@@ -1034,8 +1034,8 @@ sealed class MainWindow : Form
             for (int consumed = 0; consumed < 256 && liveTicks.TryTake(out PairedTick? tick); consumed++)
             {
                 if (tick is null) continue;
-                session.UseQuotes(tick.Host, tick.Hedge, tick.ReceivedAt, sample: true);
-                quoteHistory.Append(session.Spread);
+                session.UseQuotes(tick.Host, tick.Hedge, tick.ReceivedAt, recordEveryTick: true);
+                quoteHistory.Append(session.Spread, LocalQuotePolicy.Capacity(settings));
                 AccumulateTickCandle(tick.ReceivedAt, session.Spread);
                 liveTicks.Acknowledge(tick);
                 if (timer.Enabled) RenderLiveQuotes(tick);

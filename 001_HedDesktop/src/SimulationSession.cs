@@ -73,7 +73,7 @@ internal sealed class SimulationSession : ITradingSession
             if (recovery.ContainsKey(order.Ticket)) return;
             RecoveryWork work = new(order, host);
             recovery[order.Ticket] = work;
-            recoveryQueue.Enqueue(new RecoveryQueueItem<RecoveryWork>(order.Ticket, clock(), work));
+            recoveryQueue.Enqueue(new RecoveryQueueItem<RecoveryWork>(order.Ticket, clock(), work), false);
         }
     }
     private void Reconcile(SimOrder order, bool host)
@@ -290,7 +290,7 @@ internal sealed class SimulationSession : ITradingSession
     private readonly Func<int, Task> delay;
     public SpreadFields Spread => SpreadConfiguration.From(settings)
         .Calculate(HostQuote, HedgeQuote);
-    public async Task<string> OpenAsync(int mode, int direction, double lots, bool rejectHedge)
+    public async Task<string> OpenAsync(int mode, int direction, double lots, bool rejectHedge = false)
     {
         await operationGate.WaitAsync();
         try
@@ -362,18 +362,18 @@ internal sealed class SimulationSession : ITradingSession
         SimOrder? rollback = outcome.RollbackResult;
         // A rolled-back leg is closed, so Profit uses its close price, not the current quote.
         if (rollback is not null)
-            if (outcome.Outcome == PairOutcome.Host) HostRollbackProfit += Profit(rollback, HostQuote);
+            if (outcome.Outcome == PairOutcome.HostOnly) HostRollbackProfit += Profit(rollback, HostQuote);
             else HedgeRollbackProfit += Profit(rollback, HedgeQuote);
         return outcome.Outcome switch
         {
-            PairOutcome.None => "模拟开仓未成交 · 两端均无回报",
-            PairOutcome.Pair => $"双边模拟成交 · 主端 {hostReply!.Ticket} / 对冲端 {hedgeReply!.Ticket}",
+            PairOutcome.MissingBoth => "模拟开仓未成交 · 两端均无回报",
+            PairOutcome.BothReported => $"双边模拟成交 · 主端 {hostReply!.Ticket} / 对冲端 {hedgeReply!.Ticket}",
             _ => rollback is null
                 ? "模拟单腿回滚未收到回报"
                 : $"模拟单腿回滚完成 · 票号 {rollback.Ticket} · 平仓价 {rollback.ClosePrice:F2}"
         };
     }
-    public async Task<string> CloseAsync(SimPair pair, bool profitOnly, string? note = null)
+    public async Task<string> CloseAsync(SimPair pair, bool profitOnly = false, string? note = null)
     {
         await operationGate.WaitAsync();
         try
@@ -457,6 +457,8 @@ internal sealed class SimulationSession : ITradingSession
         return !current.Closed ? failure ?? "当前双边合计未盈利 · 平仓未执行"
             : $"双边模拟平仓 · 主端 {current.Host.ClosePrice:F2} / 对冲端 {current.Hedge.ClosePrice:F2}";
     }
+    /// <summary>A closed order is valued at its close price.</summary>
+    public static double Profit(SimOrder order) => Profit(order, default);
     public static double Profit(SimOrder order, QuoteFields quote)
     {
         // An open order is valued at At10 for direction 0, otherwise At18. For a direction 0 order
@@ -493,7 +495,7 @@ internal sealed class SimulationSession : ITradingSession
         order.ClosePrice.HasValue ? order : CloseOrder(order, HedgeQuote);
     private SimOrder CloseOrder(SimOrder order, QuoteFields quote)
     {
-        if (order.Platform == OrderPlatform.MetaTrader5)
+        if (order.Platform == OrderPlatform.Mt5)
             return CloseAdapterFlow.CloseMt5(
                 order.Ticket,
                 0,

@@ -17,4 +17,4 @@ public enum PairCloseOutcome
     QueuedHedge
 }
 public enum OrderEventSide { Host, Hedge }
-public enum OrderPlatform { Mt4, Mt5 }
+public enum OrderPlatform { Mt4, Mt5, Unknown }

@@ -17,7 +17,10 @@ internal sealed record LicenseValidation(
     string Status,
     long? ExpiresAt = null,
     long ServerTime = 0,
-    double RequestSeconds = 0.0);
+    double RequestSeconds = 0.0)
+{
+    public string Message => LicenseService.Message(Status);
+}
 
 internal static class LicenseService
 {
@@ -43,6 +46,31 @@ internal static class LicenseService
         EditionStorage.DataDirectory,
         "license.dpapi");
     private static readonly byte[] Entropy = Encoding.UTF8.GetBytes("Evtetor/Hedge/1123");
+
+    /// <summary>
+    /// Checks the licence, binding this machine only when reportSuccess is set. A failed request
+    /// reads as "service_error"; an active result is saved and becomes the program's licence.
+    /// </summary>
+    internal static async Task<LicenseValidation> ValidateAndBindAsync(
+        LicenseCredentials credentials,
+        bool reportSuccess)
+    {
+        LicenseValidation result;
+        try
+        {
+            result = await CheckDetailsAsync(credentials, reportSuccess);
+        }
+        catch (Exception error) when (IsServiceFailure(error))
+        {
+            return new LicenseValidation("service_error");
+        }
+        if (result.Status == "active")
+        {
+            Save(credentials);
+            LicenseRuntime.Use(credentials, result);
+        }
+        return result;
+    }
 
     /// <summary>
     /// Queries the licence. Only when activate is set and the reply is "not_activated" does it bind
