@@ -22,7 +22,7 @@ internal static class Program
                 var apiVersion = typeof(mtapi.mt5.MT5API).Assembly
                     .GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion
                     ?? throw new InvalidOperationException("MT5 API 版本信息缺失。");
-                File.AppendAllText(result, $"\nPASS - Windows release {SoftwareUpdate.LocalVersion}, software update policy, MT5 API {apiVersion}.");
+                File.WriteAllText(result, $"PASS - Windows release {SoftwareUpdate.LocalVersion}, software update policy, MT5 API {apiVersion}.");
                 File.AppendAllText(result, "\nPASS - integrated license response and expiry/offline policy; actual SDK tick buffer: 2,001 simultaneous same-price ticks retained, concurrent ordering, no 500ms evaluation gate, receive during pending requests, stale/source-epoch guards, visible overflow stop and OHLC batch extrema. No live market or broker execution tested.");
             }
             catch (Exception error)
