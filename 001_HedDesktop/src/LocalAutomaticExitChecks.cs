@@ -32,11 +32,11 @@ internal static class LocalAutomaticExitChecks
         var pairStrategy = new LocalAutomaticStrategy(pairSession, () => clock);
         pairSession.UseQuotes(new(101, 101.25), new(100, 100.25), clock, false);
         await pairStrategy.TickAsync(cash);
-        Check(cash.Slot.ProfitThreshold == 0.075m, "盈利模式自动值应取开仓点差绝对值乘配置手数");
+        Check(cash.Slot.ProfitThreshold == 7.5m, "盈利模式自动值应取开仓点差绝对值乘配置手数");
         cash.Slot.AutoExitCalculation = false;
         clock = clock.AddSeconds(1);
         pairSession.UseQuotes(new(100.5, 100.75), new(100.5, 100.75), clock, false);
-        Check(await pairStrategy.TickAsync(cash) == null && !pairSession.Pairs[0].Closed && cash.Slot.ProfitThreshold == 0.075m, "自动出点应在成交时计算，关闭自动开关不应重写已生成值");
+        Check(await pairStrategy.TickAsync(cash) == null && !pairSession.Pairs[0].Closed && cash.Slot.ProfitThreshold == 7.5m, "自动出点应在成交时计算，关闭自动开关不应重写已生成值");
         cash.Slot.ProfitThreshold = 2;
         Check((await pairStrategy.TickAsync(cash))?.Contains("盈利平仓") == true, "持仓中手动修改阈值未生效");
         var failed = cash.Copy(); failed.Slot.AutoExitCalculation = true; failed.Slot.ProfitThreshold = 123;

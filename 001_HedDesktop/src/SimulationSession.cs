@@ -252,7 +252,7 @@ internal sealed class SimulationSession : ITradingSession
     }
 
     public void UseQuotes(QuoteFields host, QuoteFields hedge, DateTime receivedAt,
-        bool recordEveryTick = false)
+        bool recordEveryTick = true)
     {
         // The first quote after a reset is always recorded. Unchanged quotes are skipped unless
         // recordEveryTick is set.
