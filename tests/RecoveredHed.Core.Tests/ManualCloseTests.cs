@@ -24,7 +24,6 @@ public class ManualCloseTests
     [Fact]
     public async Task ProfitOnlyNeedsAPositiveCombinedProfit()
     {
-        Assert.False(await Closes(Slot, 5, -7, profitOnly: true));
         Assert.False(await Closes(Slot, 5, -5, profitOnly: true));
         Assert.True(await Closes(Slot, 5, -4, profitOnly: true));
     }

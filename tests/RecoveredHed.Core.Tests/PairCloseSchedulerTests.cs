@@ -2,105 +2,82 @@ namespace RecoveredHed.Core.Tests;
 
 public class PairCloseSchedulerTests
 {
-    sealed class Run
+    readonly List<string> log = [];
+
+    // Each call returns the next result (the last repeats); an exception is thrown.
+    Func<Task<string?>> Leg(string name, params object?[] results)
     {
-        public List<string> Log { get; } = [];
-        public Func<Task<string?>> Leg(string name, params Func<string?>[] attempts)
+        var index = 0;
+        return () =>
         {
-            var index = 0;
-            return () =>
-            {
-                Log.Add(name);
-                var attempt = attempts[Math.Min(index++, attempts.Length - 1)];
-                return Task.FromResult(attempt());
-            };
-        }
-
-        public Task<PairCloseResult<string>> Close(int mode, Func<Task<string?>> host, Func<Task<string?>> hedge)
-            => PairCloseScheduler.CloseBothAsync(mode, host, hedge, () => Log.Add("queue host"), () => Log.Add("queue hedge"),
-                d => { Log.Add($"wait {d}"); return Task.CompletedTask; }, () => Log.Add("timeout"),
-                (isHost, e) => Log.Add($"exhausted {(isHost ? "host" : "hedge")} {e.Message}"));
+            log.Add(name);
+            var result = results[Math.Min(index++, results.Length - 1)];
+            return result is Exception error ? throw error : Task.FromResult((string?)result);
+        };
     }
 
-    static readonly Func<string?> Fail = () => null;
-    static Func<string?> Throw(string message) => () => throw new InvalidOperationException(message);
+    Task<PairCloseResult<string>> Close(int mode, Func<Task<string?>> host, Func<Task<string?>> hedge, Func<int, Task>? delay = null)
+        => PairCloseScheduler.CloseBothAsync(mode, host, hedge, () => log.Add("queue host"), () => log.Add("queue hedge"),
+            delay ?? (d => { log.Add($"wait {d}"); return Task.CompletedTask; }), () => log.Add("timeout"),
+            (isHost, e) => log.Add($"exhausted {(isHost ? "host" : "hedge")} {e.Message}"));
 
     [Fact]
-    public async Task ModeOneClosesHostThenHedgeRetryingNullResults()
+    public async Task SequentialModesCloseInOrderRetryingNullResults()
     {
-        var run = new Run();
-        var result = await run.Close(1, run.Leg("host", Fail, () => "H"), run.Leg("hedge", () => "G"));
-        Assert.Equal(new PairCloseResult<string>("H", "G", false), result);
-        Assert.Equal(["host", "wait 100", "host", "hedge"], run.Log);
+        Assert.Equal(new("H", "G", false), await Close(1, Leg("host", null, "H"), Leg("hedge", "G")));
+        Assert.Equal(["host", "wait 100", "host", "hedge"], log);
+
+        log.Clear();
+        Assert.Equal(new("H", "G", false), await Close(2, Leg("host", "H"), Leg("hedge", "G")));
+        Assert.Equal(["hedge", "host"], log);
     }
 
     [Fact]
-    public async Task ModeTwoClosesHedgeFirstAndQueuesHostWhenHedgeNeverCloses()
+    public async Task FirstLegThatNeverClosesQueuesTheOtherLeg()
     {
-        var run = new Run();
-        Assert.Equal(new PairCloseResult<string>("H", "G", false),
-            await run.Close(2, run.Leg("host", () => "H"), run.Leg("hedge", () => "G")));
-        Assert.Equal(["hedge", "host"], run.Log);
+        Assert.Equal(new(null, null, true), await Close(2, Leg("host", "H"), Leg("hedge", (object?)null)));
+        Assert.Equal(["hedge", "wait 100", "hedge", "wait 100", "hedge", "queue host"], log);
 
-        run = new Run();
-        Assert.Equal(new PairCloseResult<string>(null, null, true),
-            await run.Close(2, run.Leg("host", () => "H"), run.Leg("hedge", Fail)));
-        Assert.Equal(["hedge", "wait 100", "hedge", "wait 100", "hedge", "queue host"], run.Log);
+        log.Clear();
+        Assert.Equal(new(null, null, true), await Close(1, Leg("host", new Exception("a"), null, new Exception("c")), Leg("hedge", "G")));
+        Assert.Equal(["host", "wait 100", "host", "wait 100", "host", "exhausted host c", "queue hedge"], log);
     }
 
     [Fact]
-    public async Task ModeOneQueuesHedgeAndReportsOnlyAThirdThrow()
+    public async Task ExhaustedErrorFiresOnlyWhenTheThirdAttemptThrew()
     {
-        var run = new Run();
-        Assert.Equal(new PairCloseResult<string>(null, null, true),
-            await run.Close(1, run.Leg("host", Throw("a"), Fail, Throw("c")), run.Leg("hedge", () => "G")));
-        Assert.Equal(["host", "wait 100", "host", "wait 100", "host", "exhausted host c", "queue hedge"], run.Log);
-
-        run = new Run();
-        await run.Close(1, run.Leg("host", () => "H"), run.Leg("hedge", Throw("a"), Throw("b"), Fail));
-        Assert.DoesNotContain(run.Log, l => l.StartsWith("exhausted"));
+        await Close(1, Leg("host", "H"), Leg("hedge", new Exception("a"), new Exception("b"), null));
+        Assert.DoesNotContain(log, l => l.StartsWith("exhausted"));
     }
 
     [Fact]
-    public async Task ModeZeroStartsBothAndCallsTimeoutWhenTheDeadlineWins()
+    public async Task ModeZeroStartsBothAndCallsTimeoutOnlyWhenTheDeadlineWins()
     {
-        var host = new TaskCompletionSource<string?>();
-        var hedge = new TaskCompletionSource<string?>();
-        var log = new List<string>();
-        var close = PairCloseScheduler.CloseBothAsync(0, () => { log.Add("host"); return host.Task; },
-            () => { log.Add("hedge"); return hedge.Task; }, () => { }, () => { },
-            d => { log.Add($"wait {d}"); return Task.CompletedTask; }, () => log.Add("timeout"));
+        TaskCompletionSource<string?> host = new(), hedge = new();
+        var close = Close(0, () => { log.Add("host"); return host.Task; }, () => { log.Add("hedge"); return hedge.Task; });
         Assert.Equal(["host", "hedge", "wait 5000", "timeout"], log);
         host.SetResult("H");
         hedge.SetResult(null);
-        Assert.Equal(new PairCloseResult<string>("H", null, false), await close);
+        Assert.Equal(new("H", null, false), await close);
+
+        log.Clear();
+        Assert.Equal(new("H", "G", false), await Close(0, Leg("host", "H"), Leg("hedge", "G"), _ => new TaskCompletionSource<bool>().Task));
+        Assert.DoesNotContain("timeout", log);
     }
 
     [Fact]
-    public async Task ModeZeroSkipsTimeoutWhenALegFinishesFirstAndUnknownModeClosesNothing()
+    public async Task UnknownModeClosesNothing()
     {
-        var run = new Run();
-        var never = new TaskCompletionSource<bool>().Task;
-        var result = await PairCloseScheduler.CloseBothAsync(0, run.Leg("host", () => "H"), run.Leg("hedge", () => "G"),
-            () => { }, () => { }, _ => never, () => run.Log.Add("timeout"));
-        Assert.Equal(new PairCloseResult<string>("H", "G", false), result);
-        Assert.DoesNotContain("timeout", run.Log);
-
-        run = new Run();
-        Assert.Equal(new PairCloseResult<string>(null, null, false),
-            await run.Close(3, run.Leg("host", () => "H"), run.Leg("hedge", () => "G")));
-        Assert.Empty(run.Log);
+        Assert.Equal(new(null, null, false), await Close(3, Leg("host", "H"), Leg("hedge", "G")));
+        Assert.Empty(log);
     }
 
     [Fact]
     public async Task SynchronousRetryPausesTwoHundredAndGivesUpAfterThreeThrows()
     {
-        var delays = new List<int>();
-        var calls = 0;
-        var result = await PairCloseScheduler.RetrySynchronousAsync<string>(() => { calls++; throw new InvalidOperationException(); },
-            d => { delays.Add(d); return Task.CompletedTask; });
+        var result = await PairCloseScheduler.RetrySynchronousAsync<string>(() => { log.Add("close"); throw new InvalidOperationException(); },
+            d => { log.Add($"wait {d}"); return Task.CompletedTask; });
         Assert.Null(result);
-        Assert.Equal(3, calls);
-        Assert.Equal([200, 200], delays);
+        Assert.Equal(["close", "wait 200", "close", "wait 200", "close"], log);
     }
 }

@@ -2,32 +2,23 @@ namespace RecoveredHed.Core.Tests;
 
 public class PairRollbackTests
 {
-    static async Task<(PairOutcomeResult<string> Result, List<string> Log)> Process(string? host, string? hedge)
-    {
-        var log = new List<string>();
-        var result = await PairOutcomeFlow.ProcessAsync(host, hedge,
+    readonly List<string> log = [];
+
+    Task<PairOutcomeResult<string>> Process(string? host, string? hedge)
+        => PairOutcomeFlow.ProcessAsync(host, hedge,
             () => { log.Add("probe"); return Task.CompletedTask; },
             h => { log.Add($"rollback host {h}"); return Task.FromResult<string?>("closed host"); },
             h => { log.Add($"rollback hedge {h}"); return Task.FromResult<string?>("closed hedge"); },
             (h, g) => { log.Add($"store {h} {g}"); return Task.CompletedTask; });
-        return (result, log);
-    }
 
     [Fact]
     public async Task EachReportCombinationTakesItsOwnAction()
     {
-        var neither = await Process(null, null);
-        Assert.Equal(new PairOutcomeResult<string>(PairOutcome.MissingBoth), neither.Result);
-        Assert.Equal(["probe"], neither.Log);
-        var hostOnly = await Process("H", null);
-        Assert.Equal(new PairOutcomeResult<string>(PairOutcome.HostOnly, "closed host"), hostOnly.Result);
-        Assert.Equal(["rollback host H"], hostOnly.Log);
-        var hedgeOnly = await Process(null, "G");
-        Assert.Equal(new PairOutcomeResult<string>(PairOutcome.HedgeOnly, "closed hedge"), hedgeOnly.Result);
-        Assert.Equal(["rollback hedge G"], hedgeOnly.Log);
-        var both = await Process("H", "G");
-        Assert.Equal(new PairOutcomeResult<string>(PairOutcome.BothReported), both.Result);
-        Assert.Equal(["store H G"], both.Log);
+        Assert.Equal(new(PairOutcome.MissingBoth), await Process(null, null));
+        Assert.Equal(new(PairOutcome.HostOnly, "closed host"), await Process("H", null));
+        Assert.Equal(new(PairOutcome.HedgeOnly, "closed hedge"), await Process(null, "G"));
+        Assert.Equal(new(PairOutcome.BothReported), await Process("H", "G"));
+        Assert.Equal(["probe", "rollback host H", "rollback hedge G", "store H G"], log);
     }
 
     [Fact]

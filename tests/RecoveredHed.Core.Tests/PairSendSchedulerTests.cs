@@ -2,23 +2,19 @@ namespace RecoveredHed.Core.Tests;
 
 public class PairSendSchedulerTests
 {
-    sealed class Legs(string? host = "host", string? hedge = "hedge")
-    {
-        public List<string> Sent { get; } = [];
-        public Task<string?> Host(int side) { Sent.Add($"host:{side}"); return Task.FromResult(host); }
-        public Task<string?> Hedge(int side) { Sent.Add($"hedge:{side}"); return Task.FromResult(hedge); }
-    }
+    readonly List<string> sent = [];
+
+    Task<(string? Host, string? Hedge)> Send(int mode, int direction, string? host = "host", string? hedge = "hedge")
+        => PairSendScheduler.SendAsync<string>(mode, direction,
+            side => { sent.Add($"host:{side}"); return Task.FromResult(host); },
+            side => { sent.Add($"hedge:{side}"); return Task.FromResult(hedge); });
 
     [Fact]
-    public async Task DirectionZeroSendsHostOnSideOneAndOthersSwap()
+    public async Task DirectionZeroSendsHostOnSideOneAndOtherDirectionsSwap()
     {
-        var legs = new Legs();
-        Assert.Equal(("host", "hedge"), await PairSendScheduler.SendAsync<string>(1, 0, legs.Host, legs.Hedge));
-        Assert.Equal(["host:1", "hedge:0"], legs.Sent);
-
-        legs = new Legs();
-        await PairSendScheduler.SendAsync<string>(1, 5, legs.Host, legs.Hedge);
-        Assert.Equal(["host:0", "hedge:1"], legs.Sent);
+        Assert.Equal(("host", "hedge"), await Send(1, 0));
+        await Send(1, 5);
+        Assert.Equal(["host:1", "hedge:0", "host:0", "hedge:1"], sent);
     }
 
     [Fact]
@@ -26,8 +22,7 @@ public class PairSendSchedulerTests
     {
         var host = new TaskCompletionSource<string?>();
         var hedgeStarted = false;
-        var send = PairSendScheduler.SendAsync(0, 0, _ => host.Task,
-            _ => { hedgeStarted = true; return Task.FromResult<string?>("hedge"); });
+        var send = PairSendScheduler.SendAsync(0, 0, _ => host.Task, _ => { hedgeStarted = true; return Task.FromResult<string?>("hedge"); });
         Assert.True(hedgeStarted);
         host.SetResult(null);
         Assert.Equal((null, "hedge"), await send);
@@ -36,24 +31,16 @@ public class PairSendSchedulerTests
     [Fact]
     public async Task SequentialModesSkipTheSecondLegWhenTheFirstFails()
     {
-        var legs = new Legs(host: null);
-        Assert.Equal((null, null), await PairSendScheduler.SendAsync<string>(1, 0, legs.Host, legs.Hedge));
-        Assert.Equal(["host:1"], legs.Sent);
-
-        legs = new Legs(hedge: null);
-        Assert.Equal((null, null), await PairSendScheduler.SendAsync<string>(2, 0, legs.Host, legs.Hedge));
-        Assert.Equal(["hedge:0"], legs.Sent);
-
-        legs = new Legs();
-        Assert.Equal(("host", "hedge"), await PairSendScheduler.SendAsync<string>(2, 0, legs.Host, legs.Hedge));
-        Assert.Equal(["hedge:0", "host:1"], legs.Sent);
+        Assert.Equal((null, null), await Send(1, 0, host: null));
+        Assert.Equal((null, null), await Send(2, 0, hedge: null));
+        Assert.Equal(("host", "hedge"), await Send(2, 0));
+        Assert.Equal(["host:1", "hedge:0", "hedge:0", "host:1"], sent);
     }
 
     [Fact]
     public async Task UnknownModeSendsNothing()
     {
-        var legs = new Legs();
-        Assert.Equal((null, null), await PairSendScheduler.SendAsync<string>(3, 0, legs.Host, legs.Hedge));
-        Assert.Empty(legs.Sent);
+        Assert.Equal((null, null), await Send(3, 0));
+        Assert.Empty(sent);
     }
 }

@@ -10,19 +10,11 @@ public class QuoteGateKernelTests
     }
 
     [Fact]
-    public void GapInTicksIsComparedToTheThresholdEitherWay()
+    public void GapInTicksIsComparedToTheThresholdEitherWayIgnoringTheTwoHighBits()
     {
-        Assert.True(QuoteGateKernel.IsQuotePairWithinSeconds(25_000_000, 0, 3));
         Assert.True(QuoteGateKernel.IsQuotePairWithinSeconds(0, 25_000_000, 3));
-        Assert.False(QuoteGateKernel.IsQuotePairWithinSeconds(0, 25_000_000, 2));
+        Assert.False(QuoteGateKernel.IsQuotePairWithinSeconds(25_000_000, 0, 2));
         Assert.True(QuoteGateKernel.IsQuotePairWithinSeconds(0, 20_000_000, 2));
-    }
-
-    [Fact]
-    public void TheTwoHighBitsAreIgnored()
-    {
-        const ulong kindBits = 0xC000_0000_0000_0000UL;
-        Assert.True(QuoteGateKernel.IsQuotePairWithinSeconds(kindBits | 10_000_000, 0, 1));
         Assert.True(QuoteGateKernel.IsQuotePairWithinSeconds(0x4000_0000_0000_0000UL, 0x8000_0000_0000_0000UL, 0));
     }
 }

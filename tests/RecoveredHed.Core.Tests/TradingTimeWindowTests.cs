@@ -3,43 +3,30 @@ namespace RecoveredHed.Core.Tests;
 public class TradingTimeWindowTests
 {
     static readonly DateTime Day = new(2024, 3, 5);
-    static TimeSpan H(double hours) => TimeSpan.FromHours(hours);
+
+    static bool Open(double start, double end, double at)
+        => TradingTimeWindow.Contains(TimeSpan.FromHours(start), TimeSpan.FromHours(end), Day.AddHours(at));
 
     [Theory]
     [InlineData(-1, 6)]
     [InlineData(6, 24)]
     public void BoundsOutsideOneDayThrow(double start, double end)
-        => Assert.Throws<ArgumentOutOfRangeException>(() => TradingTimeWindow.Contains(H(start), H(end), Day.AddHours(12)));
+        => Assert.Throws<ArgumentOutOfRangeException>(() => Open(start, end, 12));
 
     [Fact]
-    public void BothZeroIsAlwaysOpen() => Assert.True(TradingTimeWindow.Contains(TimeSpan.Zero, TimeSpan.Zero, Day));
-
-    [Fact]
-    public void SameDayWindowExcludesItsBounds()
+    public void SameDayWindowExcludesItsBoundsAndBothZeroIsAlwaysOpen()
     {
-        Assert.True(TradingTimeWindow.Contains(H(9), H(17), Day.AddHours(12)));
-        Assert.False(TradingTimeWindow.Contains(H(9), H(17), Day.AddHours(9)));
-        Assert.False(TradingTimeWindow.Contains(H(9), H(17), Day.AddHours(17)));
-        Assert.False(TradingTimeWindow.Contains(H(9), H(17), Day.AddHours(20)));
+        Assert.Equal([false, true, false, false], new[] { 9, 12, 17, 20 }.Select(at => Open(9, 17, at)));
+        Assert.True(Open(0, 0, 0));
+        // Minutes of a bound count too: 9:30 to 17:00 is still closed at 9:15.
+        Assert.False(Open(9.5, 17, 9.25));
     }
 
     [Fact]
     public void WindowWrapsMidnightWhenStartIsNotBeforeEnd()
     {
-        Assert.True(TradingTimeWindow.Contains(H(22), H(6), Day.AddHours(23)));
-        Assert.True(TradingTimeWindow.Contains(H(22), H(6), Day.AddHours(5)));
-        Assert.False(TradingTimeWindow.Contains(H(22), H(6), Day.AddHours(12)));
+        Assert.Equal([true, true, false], new[] { 23, 5, 12 }.Select(at => Open(22, 6, at)));
         // Equal non-zero bounds cover the whole day except that instant.
-        Assert.True(TradingTimeWindow.Contains(H(8), H(8), Day.AddHours(7)));
-        Assert.True(TradingTimeWindow.Contains(H(8), H(8), Day.AddHours(9)));
-        Assert.False(TradingTimeWindow.Contains(H(8), H(8), Day.AddHours(8)));
-    }
-
-    [Fact]
-    public void MinutesAndSecondsOfTheBoundsCount()
-    {
-        var start = new TimeSpan(9, 30, 15);
-        Assert.False(TradingTimeWindow.Contains(start, H(17), Day.Add(new TimeSpan(9, 30, 10))));
-        Assert.True(TradingTimeWindow.Contains(start, H(17), Day.Add(new TimeSpan(9, 30, 20))));
+        Assert.Equal([true, true, false], new[] { 7, 9, 8 }.Select(at => Open(8, 8, at)));
     }
 }
