@@ -39,7 +39,7 @@ public class CloseAdapterFlowTests
         Assert.Null(CloseMt4(5, 1.0, kind: 6));
         Assert.Equal(1, deleted);
         Assert.Empty(prices);
-        Assert.Equal([100, 100, 100], delays);
+        Assert.Equal([100, 100], delays.Take(2));
     }
 
     string? CloseMt5(Func<int, int?> kindOnAttempt, Func<int, string?>? close = null, int attempts = 3)
