@@ -36,7 +36,7 @@ sealed class AddPlatformWindow:HedDialog
   servers.SelectedIndexChanged+=(_,_)=>{if(servers.SelectedItem is BrokerServer selected){companyInput.Text=selected.Company;manual.Text=string.Join(",",selected.Endpoints);}};
   // With no server selected, the query text becomes the name; addresses split on ',', ';' or '，'
   // with blanks dropped; a failed save keeps the dialog open.
-  save.Click+=(_,_)=>{try{var selected=servers.SelectedItem as BrokerServer;Selected=new BrokerServer(platform,companyInput.Text.Trim(),selected?.Name??query.Text.Trim(),manual.Text.Split(new[]{',',';','，'},StringSplitOptions.TrimEntries|StringSplitOptions.RemoveEmptyEntries).ToList());directory.Save(Selected);DialogResult=DialogResult.OK;}catch(Exception error){MessageBox.Show(this,error.Message,"平台保存失败");}};
+  save.Click+=(_,_)=>{try{var selected=servers.SelectedItem as BrokerServer;Selected=new BrokerServer(platform,companyInput.Text.Trim(),selected?.Name??query.Text.Trim(),manual.Text.Split(',',';','，').Select(v=>v.Trim()).Where(v=>v.Length>0).ToList());directory.Save(Selected);DialogResult=DialogResult.OK;}catch(Exception error){MessageBox.Show(this,error.Message,"平台保存失败");}};
   rows.Controls.Add(top,0,0);rows.Controls.Add(servers,0,1);rows.Controls.Add(bottom,0,2);rows.Controls.Add(save,0,3);Content.Controls.Add(rows);
   FormClosed+=(_,_)=>lifetime.Cancel();
  }

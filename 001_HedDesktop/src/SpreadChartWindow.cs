@@ -19,7 +19,7 @@ internal sealed class SpreadChartWindow : HedDialog
         this.load = load;
         Size = new Size(1000, 860);
         var body = FormBody();
-        var top = new Panel { Height = 34, Dock = DockStyle.Top, BackColor = Color.White, Tag = "body", Padding = new Padding(4) };
+        var top = new Panel { Height = 90, Dock = DockStyle.Top, BackColor = Color.White, Tag = "body", Padding = new Padding(4) };
         var titles = new TableLayoutPanel { ColumnCount = 4, Dock = DockStyle.Top, Height = 28 };
         foreach (var (text, column) in new[] { ("開始日期", 0), ("結束日期", 0), ("展示本地所有記錄", 1), ("刷新", 1) })
         { var label = new Label { Text = text, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleCenter, ForeColor = Color.FromArgb(0, 96, 168) }; if (column == 1) titles.SetColumnSpan(label, 2); titles.Controls.Add(label); }
@@ -30,7 +30,9 @@ internal sealed class SpreadChartWindow : HedDialog
         top.Controls.Add(new Label { Text = EvtetorApplication.ProductName, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleCenter, ForeColor = EvtetorApplication.Ink });
         top.Controls.Add(dates); top.Controls.Add(titles);
         refresh.Click += Refresh;
-        MouseWheel += (_, e) => Zoom(e.Delta);
+        // A focused chart zooms by its own Zoom; the wheel it also passes to the window is skipped.
+        MouseWheel += (_, e) => { if (ActiveControl is not CandlePanel) Zoom(e.Delta); };
+        ask.Zoom += Zoom; bid.Zoom += Zoom;
         scroll.ValueChanged += (_, _) => UpdatePanels();
         date.ValueChanged += Refresh;
         // Only today's data can still grow, so past dates are not reloaded.
@@ -38,7 +40,10 @@ internal sealed class SpreadChartWindow : HedDialog
         FormClosed += (_, _) => this.refresh.Dispose();
         Reload();
         this.refresh.Start();
-        body.Controls.Add(description); body.Controls.Add(scroll); body.Controls.Add(ask); body.Controls.Add(bid); body.Controls.Add(top);
+        // The two charts share the height left between the header and the scroll bar.
+        var charts = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 2, RowStyles = { new(SizeType.Percent, 50), new(SizeType.Percent, 50) } };
+        ask.Dock = bid.Dock = DockStyle.Fill; description.Dock = DockStyle.Bottom; charts.Controls.Add(ask); charts.Controls.Add(bid);
+        body.Controls.Add(charts); body.Controls.Add(description); body.Controls.Add(scroll); body.Controls.Add(top);
     }
 
     private void Reload()

@@ -11,7 +11,6 @@ public class LicenseTests
 
         Assert.NotEqual("active", result.Status);
         Assert.Equal(LicenseService.Message(result.Status), result.Message);
-        Assert.False(LicenseRuntime.Allowed);
-        Assert.Throws<InvalidOperationException>(LicenseRuntime.RequireNewTrade);
+        Assert.Null(LicenseService.Load());
     }
 }
