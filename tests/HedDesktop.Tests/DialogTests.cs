@@ -49,7 +49,7 @@ public class DialogTests
         if (error is not null) ExceptionDispatchInfo.Capture(error).Throw();
     }
 
-    static void Pump(Func<bool> until, int milliseconds = 10000)
+    internal static void Pump(Func<bool> until, int milliseconds = 15000)
     {
         var wait = System.Diagnostics.Stopwatch.StartNew();
         do { Application.DoEvents(); Thread.Sleep(10); }
@@ -71,7 +71,7 @@ public class DialogTests
     static TextBox[] Texts(Control root) => All(root).OfType<TextBox>().Where(box => box.Parent is not UpDownBase).ToArray();
     static T Find<T>(Control root, Func<T, bool> match) where T : Control => All(root).OfType<T>().First(match);
     static void Click(Control root, string text) => Find<Button>(root, button => button.Text == text).PerformClick();
-    static object? Field(object owner, string name) =>
+    internal static object? Field(object owner, string name) =>
         owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(owner);
 
     static readonly List<string> Temporary = [];

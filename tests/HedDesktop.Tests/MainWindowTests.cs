@@ -20,19 +20,12 @@ public class MainWindowTests
             "symbols": [ { "name": "XAUUSD", "bid": 2401.2, "spread": 5, "digits": 2, "contractSize": 100 } ] } ] }
         """;
 
-    static object? Get(object owner, string name) =>
-        owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(owner);
+    static object? Get(object owner, string name) => DialogTests.Field(owner, name);
 
     static object? Call(object owner, string name, params object?[] arguments) =>
         owner.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(owner, arguments);
 
-    static void Pump(Func<bool> until, int milliseconds = 15000)
-    {
-        var wait = System.Diagnostics.Stopwatch.StartNew();
-        do { Application.DoEvents(); Thread.Sleep(10); }
-        while (!until() && wait.ElapsedMilliseconds < milliseconds);
-        Assert.True(until(), "condition not met in time");
-    }
+    static void Pump(Func<bool> until, int milliseconds = 15000) => DialogTests.Pump(until, milliseconds);
 
     static MainWindow Start()
     {
