@@ -2,7 +2,6 @@ using System.Globalization;
 
 namespace HedDesktop
 {
-
     // .NET Framework 4.8 (and Mono's Windows Forms) lack these; only the members the program calls.
 
     internal static class FrameworkCompat
