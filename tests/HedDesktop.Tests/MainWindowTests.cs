@@ -165,6 +165,7 @@ public class MainWindowTests
         Pump(() => ((Button)Get(window, "openFirst")!).Enabled);
         menu.Items[0].PerformClick();
         Pump(() => ((Label)Get(window, "runStatus")!).Text == "状态: 启动");
+        Pump(() => ((DataGridView)Get(window, "quotes")!).Rows.Count > 0);
         Pump(() => Session(window).HistorySnapshot().Count > 0, 30000);
         Assert.Equal("止损平仓", Session(window).HistorySnapshot()[0].CloseNote);
 
