@@ -424,7 +424,7 @@ sealed class MainWindow : Form
             liveHost?.Dispose(); liveHedge?.Dispose();
             liveHost = liveHedge = null;
             RebindLiveTicks();
-            RenderLiveQuotes();
+            quotes.Rows.Clear();
             RefreshView();
             AddLog("两端账户已断开");
         });

@@ -137,14 +137,14 @@ internal sealed class SimulationSession : ITradingSession
             RecoveryResult<SimOrder> result = await RecoveryProcessor.ProcessAsync(
                 item.Ticket,
                 work.Attempts,
-                () => work.Host ? HedgeAvailable : HostAvailable,
+                () => work.Host ? HostAvailable : HedgeAvailable,
                 LookupOpen,
                 LookupOpen,
                 (_, _) => Task.FromResult(TryClose(work.Order, work.Host)),
                 ticket => RecoveryOrderFlow.ForceCloseAsync(
                     ticket,
                     LookupOpen,
-                    () => work.Host ? HedgeAvailable : HostAvailable,
+                    () => work.Host ? HostAvailable : HedgeAvailable,
                     (__, _) => Task.FromResult(TryClose(work.Order, work.Host)),
                     (_, _) => TryClose(work.Order, work.Host),
                     _ => ledger[item.Ticket],
