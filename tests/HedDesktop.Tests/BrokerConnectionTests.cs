@@ -18,14 +18,14 @@ public class BrokerConnectionTests
             "symbols": [ { "name": "XAUUSD", "bid": 2401.2, "spread": 0.25, "digits": 2, "contractSize": 100 } ] } ] }
         """;
 
-    static BrokerHost Start()
+    internal static BrokerHost Start()
     {
         var host = BrokerHost.Load(Config);
         host.Start();
         return host;
     }
 
-    static AccountSettings Login(TradeServer server, long user) => new()
+    internal static AccountSettings Login(TradeServer server, long user) => new()
     {
         Platform = server.Platform, UserId = user, Broker = server.Company, Server = server.Name,
         Endpoints = [$"127.0.0.1:{server.Port}"], SimulationOnly = false

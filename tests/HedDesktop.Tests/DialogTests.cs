@@ -3,7 +3,6 @@ using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using StandInBroker;
 
 namespace HedDesktop.Tests;
 
@@ -148,14 +147,9 @@ public class DialogTests
     [Fact]
     public void LoginRefusesAWrongPasswordThenConnects() => Ui(boxes =>
     {
-        using var host = BrokerHost.Load("""
-            { "directoryPort": 0, "servers": [ { "platform": 1, "company": "Beta Capital", "name": "Beta-Test", "port": 0,
-              "accounts": [ { "user": 51001, "password": "beta51", "balance": 20000 } ],
-              "symbols": [ { "name": "XAUUSD", "bid": 2401.2, "spread": 0.25, "digits": 2, "contractSize": 100 } ] } ] }
-            """);
-        host.Start();
+        using var host = BrokerConnectionTests.Start();
         var directory = new BrokerDirectory(Path.Combine(TempDirectory(), "broker-servers.json"));
-        directory.Save(new BrokerServer(1, "Beta Capital", "Beta-Test", [$"127.0.0.1:{host.Servers[0].Port}"]));
+        directory.Save(new BrokerServer(1, "Beta Capital", "Beta-Test", [$"127.0.0.1:{host.Servers[1].Port}"]));
         var account = new AccountSettings { Platform = 1, UserId = 51001, Broker = "Beta Capital", Server = "Beta-Test" };
         using var dialog = Show(new AccountLoginWindow(account, directory, "XAUUSD"));
         var password = Find<TextBox>(dialog, box => box.UseSystemPasswordChar);
@@ -233,14 +227,8 @@ public class DialogTests
     [Fact]
     public void BrokerHistoryQueriesTheLoggedInAccountAndRefusesAnInvertedRange() => Ui(_ =>
     {
-        using var host = BrokerHost.Load("""
-            { "directoryPort": 0, "servers": [ { "platform": 0, "company": "Alpha Markets", "name": "Alpha-Test", "port": 0,
-              "accounts": [ { "user": 41001, "password": "alpha41", "balance": 10000 } ],
-              "symbols": [ { "name": "XAUUSD", "bid": 2400, "spread": 0.3, "digits": 2, "contractSize": 100 } ] } ] }
-            """);
-        host.Start();
-        var account = new AccountSettings { Platform = 0, UserId = 41001, Broker = "Alpha Markets", Server = "Alpha-Test",
-            Endpoints = [$"127.0.0.1:{host.Servers[0].Port}"], SimulationOnly = false };
+        using var host = BrokerConnectionTests.Start();
+        var account = BrokerConnectionTests.Login(host.Servers[0], 41001);
         using var connection = Task.Run(async () =>
         {
             var value = await BrokerConnection.ConnectAsync(account, "alpha41", "XAUUSD", default);

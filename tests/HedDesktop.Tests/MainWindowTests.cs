@@ -41,11 +41,7 @@ public class MainWindowTests
     /// <summary>What ShowAccount does once the login dialog returns a connection.</summary>
     static void Login(MainWindow window, TradeServer server, long user, string password, bool hedge)
     {
-        var account = new AccountSettings
-        {
-            Platform = server.Platform, UserId = user, Broker = server.Company, Server = server.Name,
-            Endpoints = [$"127.0.0.1:{server.Port}"], SimulationOnly = false
-        };
+        var account = BrokerConnectionTests.Login(server, user);
         var connection = Task.Run(() => BrokerConnection.ConnectAsync(account, password, "XAUUSD", default)).GetAwaiter().GetResult();
         var updated = ((DesktopSettings)Get(window, "settings")!).Copy();
         if (hedge) updated.HedgeAccount = account; else updated.HostAccount = account;
