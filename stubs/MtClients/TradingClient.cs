@@ -185,8 +185,6 @@ internal static class ServerDirectory
         var request = new JsonObject { ["op"] = "search", ["platform"] = platform, ["query"] = query };
         await new StreamWriter(stream, new UTF8Encoding(false)) { AutoFlush = true }.WriteLineAsync(request.ToJsonString());
         var reply = await new StreamReader(stream, Encoding.UTF8).ReadLineAsync() ?? throw new IOException("The server closed the connection");
-        return JsonNode.Parse(reply)!["companies"].Deserialize<Company[]>(Json)!;
+        return JsonNode.Parse(reply)!["companies"].Deserialize<Company[]>(TradingClient.Json)!;
     }
-
-    static readonly JsonSerializerOptions Json = TradingClient.Json;
 }
