@@ -70,7 +70,7 @@ namespace HedDesktop
     }
 }
 
-// Program.3.cs sits in the global namespace, so these stand where Windows Forms keeps them.
+// ApplicationConfiguration.cs sits in the global namespace, so these stand where Windows Forms keeps them.
 namespace System.Windows.Forms
 {
     internal enum HighDpiMode { DpiUnaware, SystemAware, PerMonitor, PerMonitorV2, DpiUnawareGdiScaled }
