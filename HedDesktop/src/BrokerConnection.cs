@@ -173,7 +173,7 @@ internal sealed class BrokerConnection : IExecutionBroker, IDisposable
 
     /// <summary>The platform's profit for closing at this quote: a buy closes at Bid, a sell at Ask.</summary>
     public double ForecastProfit(string symbol, double openPrice, QuoteFields quote, double lots, int direction) =>
-        client.CalculateProfit(symbol, direction == 0, lots, openPrice, direction == 0 ? quote.At10 : quote.At18);
+        client.CalculateProfit(symbol, direction == 0, lots, openPrice, direction == 0 ? quote.Bid : quote.Ask);
 
     /// <summary>Closed orders from the start of from's day to the end of to's day.</summary>
     public async Task<BrokerHistoryResult> HistoryAsync(DateTime from, DateTime to, CancellationToken token)

@@ -79,8 +79,8 @@ internal sealed class LocalAutomaticStrategy
             return null;
         }
         var now = clock();
-        // A quote is usable only when both fields are finite, At10 is above zero and At18 is not
-        // below At10.
+        // A quote is usable only when both fields are finite, Bid is above zero and Ask is not
+        // below Bid.
         if (!BrokerHealth.FreshQuote(session.LastQuoteAt, now) || !Valid(session.HostQuote) || !Valid(session.HedgeQuote))
         {
             Status = "本地自动：等待有效报价";
@@ -335,5 +335,5 @@ internal sealed class LocalAutomaticStrategy
         // running.
         if (decision.PauseUntil is { } paused) slippagePauseUntil = paused;
     }
-    private static bool Valid(QuoteFields value) => double.IsFinite(value.At10) && double.IsFinite(value.At18) && value.At10 > 0 && value.At18 >= value.At10;
+    private static bool Valid(QuoteFields value) => double.IsFinite(value.Bid) && double.IsFinite(value.Ask) && value.Bid > 0 && value.Ask >= value.Bid;
 }

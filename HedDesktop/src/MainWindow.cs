@@ -1202,7 +1202,7 @@ sealed class MainWindow : Form
             : BrokerHealth.QuoteStatus(value, DateTime.Now);
         return $"平台类型: {platform}\n用户ID: {value.UserId:0}\n账户余额: {value.Balance:F4}\n" +
                $"账户利润: {value.Profit:F4}\n可预付款: {value.FreeMargin:F4}\n账户信用: {value.Credit:F4}\n" +
-               $"ASK: {displayedQuote?.At18.ToString("F4") ?? "—"}\nBID: {displayedQuote?.At10.ToString("F4") ?? "—"}\n" +
+               $"ASK: {displayedQuote?.Ask.ToString("F4") ?? "—"}\nBID: {displayedQuote?.Bid.ToString("F4") ?? "—"}\n" +
                $"状态: {(value.Connected ? capability?.Allowed == true ? "连接成功" : "交易受限" : "连接不可用")}\n" +
                $"登录耗时: {value.LoginSeconds:F2}秒\n{quote}";
     }

@@ -366,10 +366,10 @@ internal static class Program
             var spread = configuration.Calculate(host, hedge);
             nativeVectors.Add(new
             {
-                hostAsk = host.At10,
-                hostBid = host.At18,
-                hedgeAsk = hedge.At10,
-                hedgeBid = hedge.At18,
+                hostAsk = host.Bid,
+                hostBid = host.Ask,
+                hedgeAsk = hedge.Bid,
+                hedgeBid = hedge.Ask,
                 hostMultiplier = configuration.HostMultiplier,
                 hedgeMultiplier = configuration.HedgeMultiplier,
                 hostUnits = configuration.HostUnits,
@@ -458,8 +458,8 @@ internal static class Program
         // stored on an already opened pair unchanged.
         session.ApplySettings(changed);
         var live = session.Spread;
-        if (live.First != session.HostQuote.At10 - session.HedgeQuote.At18
-            || live.Second != session.HedgeQuote.At10 - session.HostQuote.At18
+        if (live.First != session.HostQuote.Bid - session.HedgeQuote.Ask
+            || live.Second != session.HedgeQuote.Bid - session.HostQuote.Ask
             || session.Pairs[0].Difference != difference)
             throw new InvalidOperationException("新配置即时生效或已成交开仓差值保持检查失败");
         foreach (var invalid in new[] { -1m, 1.5m, 9m })

@@ -107,8 +107,8 @@ internal sealed class RealTickBuffer
         {
             // Publishes tagged with an older generation are ignored without touching any counter.
             if (expectedGeneration != generation) return false;
-            if (!double.IsFinite(tick.Quote.At10) || !double.IsFinite(tick.Quote.At18) ||
-                tick.Quote.At10 <= 0 || tick.Quote.At18 < tick.Quote.At10)
+            if (!double.IsFinite(tick.Quote.Bid) || !double.IsFinite(tick.Quote.Ask) ||
+                tick.Quote.Bid <= 0 || tick.Quote.Ask < tick.Quote.Bid)
             {
                 rejected++;
                 return false;

@@ -461,9 +461,9 @@ internal sealed class SimulationSession : ITradingSession
     public static double Profit(SimOrder order) => Profit(order, default);
     public static double Profit(SimOrder order, QuoteFields quote)
     {
-        // An open order is valued at At10 for direction 0, otherwise At18. For a direction 0 order
+        // An open order is valued at Bid for direction 0, otherwise Ask. For a direction 0 order
         // opened at 2400.09, valued at 2400.50 with 0.1 lots, the result is 0.41*0.1*100 = 4.1.
-        double price = order.ClosePrice ?? (order.Direction == 0 ? quote.At10 : quote.At18);
+        double price = order.ClosePrice ?? (order.Direction == 0 ? quote.Bid : quote.Ask);
         return (order.Direction == 0 ? price - order.OpenPrice : order.OpenPrice - price) * order.Lots * 100;
     }
     private SimOrder? Submit(OrderPlatform platform, string symbol, QuoteFields quote, int direction,
@@ -504,7 +504,7 @@ internal sealed class SimulationSession : ITradingSession
                 ticket => ticket != order.Ticket ? null : order.Direction,
                 (_, price, _) => order with
                 {
-                    ClosePrice = price == 0 ? order.Direction == 0 ? quote.At10 : quote.At18 : price,
+                    ClosePrice = price == 0 ? order.Direction == 0 ? quote.Bid : quote.Ask : price,
                     ClosedAt = clock()
                 },
                 _ => { }) ?? throw new InvalidOperationException("MT5 模拟平仓未返回回报");

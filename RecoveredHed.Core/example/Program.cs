@@ -1,6 +1,6 @@
 using RecoveredHed.Core;
 
-// A few host/hedge quotes (At10, At18) turned into spreads.
+// A few host/hedge quotes (Bid, Ask) turned into spreads.
 QuoteFields[][] ticks =
 [
     [new(102.0, 101.0), new(99.0, 100.0)],

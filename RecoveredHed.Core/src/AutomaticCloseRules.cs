@@ -6,7 +6,7 @@ public static class AutomaticCloseRules
 {
     /// <summary>
     /// Profit is tested before loss, so profit wins when both gates pass. Direction 0 returns
-    /// host.At18 then hedge.At10, and direction 1 swaps the two sides. A loss close keeps host then
+    /// host.Ask then hedge.Bid, and direction 1 swaps the two sides. A loss close keeps host then
     /// hedge for both directions.
     /// </summary>
     public static AutomaticCloseDecision PointModel(int direction, bool profitEnabled, bool lossEnabled,
@@ -21,10 +21,10 @@ public static class AutomaticCloseRules
         var threshold = slotThreshold + configurationOffset;
         if (profitEnabled && profitGate(direction, threshold))
             return direction == 0
-                ? new(AutomaticCloseReason.Profit, host.At18, hedge.At10)
-                : new(AutomaticCloseReason.Profit, hedge.At18, host.At10);
+                ? new(AutomaticCloseReason.Profit, host.Ask, hedge.Bid)
+                : new(AutomaticCloseReason.Profit, hedge.Ask, host.Bid);
         if (lossEnabled && lossGate(direction, lossThreshold))
-            return new(AutomaticCloseReason.Loss, host.At18, hedge.At10);
+            return new(AutomaticCloseReason.Loss, host.Ask, hedge.Bid);
         return new(AutomaticCloseReason.None);
     }
 
@@ -65,11 +65,11 @@ public static class AutomaticCloseRules
             if (!(combinedProfit > profitThreshold))
                 return new(AutomaticCloseReason.None);
             return direction == 0
-                ? new(AutomaticCloseReason.Profit, host.At18, hedge.At10)
-                : new(AutomaticCloseReason.Profit, hedge.At18, host.At10);
+                ? new(AutomaticCloseReason.Profit, host.Ask, hedge.Bid)
+                : new(AutomaticCloseReason.Profit, hedge.Ask, host.Bid);
         }
         if (lossEnabled && lossThreshold > combinedProfit)
-            return new(AutomaticCloseReason.Loss, host.At18, hedge.At10);
+            return new(AutomaticCloseReason.Loss, host.Ask, hedge.Bid);
         return new(AutomaticCloseReason.None);
     }
 }

@@ -20,7 +20,7 @@ public static class CloseAdapterFlow
             if (price == 0)
             {
                 var quote = getQuote(order.Symbol);
-                price = order.Kind switch { 0 => quote!.Value.At10, 1 => quote!.Value.At18, _ => price };
+                price = order.Kind switch { 0 => quote!.Value.Bid, 1 => quote!.Value.Ask, _ => price };
             }
             if (order.Kind is 0 or 1)
                 return close(order, price);

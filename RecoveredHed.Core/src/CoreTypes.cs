@@ -14,12 +14,12 @@ public static class QuoteHistoryRules
     {
         foreach (var sample in samples)
         {
-            if (hostLimit > 0 && Math.Abs(sample.Host.At18 - sample.Host.At10) > hostLimit)
+            if (hostLimit > 0 && Math.Abs(sample.Host.Ask - sample.Host.Bid) > hostLimit)
             {
                 return false;
             }
 
-            if (hedgeLimit > 0 && Math.Abs(sample.Hedge.At18 - sample.Hedge.At10) > hedgeLimit)
+            if (hedgeLimit > 0 && Math.Abs(sample.Hedge.Ask - sample.Hedge.Bid) > hedgeLimit)
             {
                 return false;
             }

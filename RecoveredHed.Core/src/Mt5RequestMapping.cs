@@ -90,8 +90,8 @@ public static class OrderAdapterSemantics
          ? price
          : kind switch
          {
-            0 => quote.At18,
-            1 => quote.At10,
+            0 => quote.Ask,
+            1 => quote.Bid,
             _ => price,
          };
 }

@@ -14,11 +14,11 @@ public static class SlippageGate
         if (orderPrice is null || limit <= 0 || pauseMinutes <= 0) return new(true, null);
         var slippage = direction switch
         {
-            0 => Math.Abs(orderPrice.Value - quote.At18),
-            1 => Math.Abs(orderPrice.Value - quote.At10),
+            0 => Math.Abs(orderPrice.Value - quote.Ask),
+            1 => Math.Abs(orderPrice.Value - quote.Bid),
             _ => 0d
         };
-        // Order 1.2050 against At18 1.2040 with limit 0.0005 pauses until now plus pauseMinutes;
+        // Order 1.2050 against Ask 1.2040 with limit 0.0005 pauses until now plus pauseMinutes;
         // unknown directions always pass.
         return slippage > limit ? new(false, now.AddMinutes(pauseMinutes)) : new(true, null);
     }

@@ -1,6 +1,6 @@
 namespace RecoveredHed.Core;
 
-public readonly record struct QuoteFields(double At10, double At18);
+public readonly record struct QuoteFields(double Bid, double Ask);
 
 public readonly record struct SpreadFields(double First, double Second);
 
@@ -15,10 +15,10 @@ public static class SpreadKernel
         int hedgeUnits,
         double adjustment)
     {
-        var first = host.At10 * hostMultiplier * hostUnits
-            - hedge.At18 * hedgeMultiplier * hedgeUnits;
-        var second = hedge.At10 * hedgeMultiplier * hedgeUnits
-            - hostUnits * (host.At18 * hostMultiplier);
+        var first = host.Bid * hostMultiplier * hostUnits
+            - hedge.Ask * hedgeMultiplier * hedgeUnits;
+        var second = hedge.Bid * hedgeMultiplier * hedgeUnits
+            - hostUnits * (host.Ask * hostMultiplier);
         // Host (102, 101), hedge (99, 100), multipliers and units 1 give (2, -2); adjustment 0.5
         // gives (1.5, -1.5). The sum never changes, and a zero first counts as non-negative.
         if (adjustment == 0) return new(first, second);

@@ -78,8 +78,8 @@ public class BrokerConnectionTests
         await Until(() => { lock (ticks) return ticks.Count >= 3; });
         BrokerTick last;
         lock (ticks) last = ticks[ticks.Count - 1];
-        Assert.InRange(last.Quote.At10, 2300, 2500);
-        Assert.Equal(0.3, last.Quote.At18 - last.Quote.At10, 6);
+        Assert.InRange(last.Quote.Bid, 2300, 2500);
+        Assert.Equal(0.3, last.Quote.Ask - last.Quote.Bid, 6);
         Assert.True(BrokerHealth.FreshQuote(connection.Snapshot.QuoteReceivedAt!.Value, DateTime.Now));
 
         // One lot at about 2400 with contract 100 and leverage 100 takes about 2400 of margin.

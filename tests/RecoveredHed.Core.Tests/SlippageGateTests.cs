@@ -16,7 +16,7 @@ public class SlippageGateTests
     }
 
     [Fact]
-    public void DirectionZeroMeasuresAgainstAt18DirectionOneAgainstAt10()
+    public void DirectionZeroMeasuresAgainstAskDirectionOneAgainstBid()
     {
         Assert.Equal(new SlippageDecision(false, Now.AddMinutes(5)), Check(1.2050, 0));
         Assert.Equal(new SlippageDecision(true, null), Check(1.2043, 0));
