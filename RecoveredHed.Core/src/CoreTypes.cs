@@ -106,6 +106,10 @@ public static class QuoteHistoryRules
         };
     }
 
+    /// <summary>
+    /// Swaps First and Second before delegating, so the spread is handed over with its two sides
+    /// reversed.
+    /// </summary>
     public static bool ProfitPointMatches(int direction, SpreadFields calculatedSpread, double threshold)
         => AutomaticCloseRules.ProfitPointMatches(direction, new SpreadFields(calculatedSpread.Second, calculatedSpread.First), threshold);
 
@@ -113,10 +117,6 @@ public static class QuoteHistoryRules
         => AutomaticCloseRules.LossPointMatches(direction, new SpreadFields(calculatedSpread.Second, calculatedSpread.First), threshold);
 }
 
-/// <summary>
-/// Swaps First and Second before delegating, so the spread is handed over with its two sides
-/// reversed.
-/// </summary>
 public static class RecoveryOrderFlow
 {
     public static async Task<T?> ProbeOpenedAsync<T>(
