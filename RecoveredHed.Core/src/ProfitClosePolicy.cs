@@ -27,8 +27,8 @@ public static class ProfitForecastGate
 {
     public static bool Matches<T>(T sample, double feeAmount, double threshold, Func<T, double> hostForecast, Func<T, double> hedgeForecast)
     {
-        var hostEscrow = hostForecast(sample);
+        var hostProfit = hostForecast(sample);
         // Strictly greater, so a net equal to the threshold does not match.
-        return hedgeForecast(sample) + hostEscrow - feeAmount > threshold;
+        return hedgeForecast(sample) + hostProfit - feeAmount > threshold;
     }
 }
