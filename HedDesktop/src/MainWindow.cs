@@ -1102,8 +1102,8 @@ sealed class MainWindow : Form
             tickEvaluation.End();
             // Ticks that arrived during the evaluation were skipped by the pending check; a new
             // drain gets the latest one evaluated.
-            if (!IsDisposed && liveTicks.Latest?.Sequence is { } managementLatest
-                && managementLatest > tick.Sequence)
+            if (!IsDisposed && liveTicks.Latest?.Sequence is { } latestSequence
+                && latestSequence > tick.Sequence)
                 ScheduleTickDrain();
         }
     }
