@@ -391,7 +391,7 @@ sealed class MainWindow : Form
             if (busy || liveSession?.IsBusy == true) return;
             liveStrategyRunning = false;
             AddLog(TryOpenTradingRecords() ? "交易记录已就绪 · 自动策略关闭"
-                : (string?)executionError);
+                : executionError);
             RefreshView();
         });
         management.Items.Add("核对真实交易回报", null, async (_, _) => await RunAsync(
