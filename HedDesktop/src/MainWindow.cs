@@ -1280,8 +1280,7 @@ sealed class MainWindow : Form
     static void StyleStatus(Label label) { label.AutoSize = true; label.Padding = new Padding(4, 5, 4, 4); label.BorderStyle = BorderStyle.FixedSingle; label.Margin = Padding.Empty; }
     static Button SmallButton(string text, Color background, Color foreground)
     {
-        Button button = new() { Text = text, AutoSize = true, Height = 24, FlatStyle = FlatStyle.Flat, AutoSizeMode = AutoSizeMode.GrowAndShrink, MinimumSize = new Size(35, 22), BackColor = background, ForeColor = foreground, Margin = new Padding(1, 0, 1, 0), Padding = Padding.Empty };
-        return button;
+        return new() { Text = text, AutoSize = true, Height = 24, FlatStyle = FlatStyle.Flat, AutoSizeMode = AutoSizeMode.GrowAndShrink, MinimumSize = new Size(35, 22), BackColor = background, ForeColor = foreground, Margin = new Padding(1, 0, 1, 0), Padding = Padding.Empty };
     }
     static Button TitleButton(string text, Action action)
     {
