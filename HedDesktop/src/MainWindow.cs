@@ -1165,19 +1165,19 @@ sealed class MainWindow : Form
         DateTime localNow = DateTime.Now;
         // A tick-driven render judges freshness by the tick's own receipt times; a timer render
         // uses the overall readiness check.
-        bool snapshotAuthorized = tick is not null
+        bool quotesReady = tick is not null
             ? liveHost?.Snapshot.Connected == true && liveHedge?.Snapshot.Connected == true
               && BrokerHealth.FreshQuote(tick.HostAt, localNow)
               && BrokerHealth.FreshQuote(tick.HedgeAt, localNow)
             : LiveQuotesReady();
         // At unthrottled speed the tick path keeps the table current, so a timer call leaves an
         // already filled table alone.
-        if (snapshotAuthorized && tick is null && interval == 0 && quotes.Rows.Count > 0) return;
+        if (quotesReady && tick is null && interval == 0 && quotes.Rows.Count > 0) return;
         lastQuoteRender = now;
         quotes.Rows.Clear();
         // Rows are cleared before this check so stale or faulted quotes show an empty table, not
         // old values.
-        if (!snapshotAuthorized || liveTicks.Fault is not null) return;
+        if (!quotesReady || liveTicks.Fault is not null) return;
         foreach (SpreadFields value in quoteHistory.Snapshot())
             quotes.Rows.Add(
                 $"{value.First:F2}   {(value.First < 0 ? "▼" : "▲")}",
