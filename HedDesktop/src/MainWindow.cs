@@ -226,9 +226,9 @@ sealed class MainWindow : Form
         TableLayoutPanel workspace = GridLayout(2, 1);
         workspace.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 80));
         workspace.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 20));
-        TableLayoutPanel left2 = GridLayout(1, 2);
-        left2.RowStyles.Add(new RowStyle(SizeType.Absolute, 274));
-        left2.RowStyles.Add(new RowStyle(SizeType.Percent, 44));
+        TableLayoutPanel leftColumn = GridLayout(1, 2);
+        leftColumn.RowStyles.Add(new RowStyle(SizeType.Absolute, 274));
+        leftColumn.RowStyles.Add(new RowStyle(SizeType.Percent, 44));
         TableLayoutPanel orderCenter = GridLayout(2, 1);
         orderCenter.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
         orderCenter.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 200));
@@ -268,7 +268,7 @@ sealed class MainWindow : Form
         buttonPanel.Controls.Add(openSecond);
         quotePanel.Controls.Add(buttonPanel, 0, 1);
         orderCenter.Controls.Add(quotePanel, 1, 0);
-        left2.Controls.Add(orderCenter, 0, 0);
+        leftColumn.Controls.Add(orderCenter, 0, 0);
         // Only the twelve text columns exist at this point. The button column added next is index
         // 12, which every "12" in this file refers to. Columns 8 to 10 hold the point thresholds
         // and column 11 the profit.
@@ -281,7 +281,7 @@ sealed class MainWindow : Form
         });
         orders.CellPainting += PaintOrderAction;
         orders.CellPainting += PaintOrderPointState;
-        left2.Controls.Add(orders, 0, 1);
+        leftColumn.Controls.Add(orders, 0, 1);
         TableLayoutPanel orderTables = GridLayout(1, 2);
         orderTables.RowStyles.Add(new RowStyle(SizeType.Absolute, 244));
         orderTables.RowStyles.Add(new RowStyle(SizeType.Percent, 50));
@@ -289,7 +289,7 @@ sealed class MainWindow : Form
             DataGridViewAutoSizeColumnsMode.Fill;
         orderTables.Controls.Add(hostOrders, 0, 0);
         orderTables.Controls.Add(hedgeOrders, 0, 1);
-        workspace.Controls.Add(left2, 0, 0);
+        workspace.Controls.Add(leftColumn, 0, 0);
         workspace.Controls.Add(orderTables, 1, 0);
         layout.Controls.Add(workspace, 0, 2);
 
