@@ -156,10 +156,8 @@ internal sealed class LiveTradingSession : ITradingSession, IDisposable
             // hedge is kind 0. Each leg gets its own random magic in [1, int.MaxValue), which
             // reconciliation uses to find it.
             LiveLeg NewLeg(bool isHost) => new(isHost, (isHost ? hostBroker : hedgeBroker)()!.Identity, isHost ? cfg.HostSymbol : cfg.HedgeSymbol, (isHost ? direction == 0 : direction != 0) ? 1 : 0, RandomNumberGenerator.GetInt32(1, int.MaxValue), lots, LivePhase.NotSent, null, "");
-            Func<int, Task<BrokerOrderRow?>> first, second;
             Set(new LivePairRecord(id, cfg.Symbol, direction, clock(), SpreadConfiguration.From(cfg), cfg.Slot.AutoExitCalculation, cfg.PointsExit, lots, NewLeg(true), NewLeg(false), 0, false, (double?)cfg.Slot.EntryThreshold, (double?)cfg.Slot.ProfitThreshold, HostUnit: cfg.HostAccount.UnitMode, HedgeUnit: cfg.HedgeAccount.UnitMode));
-            first = _ => SendLeg(id, true); second = _ => SendLeg(id, false);
-            await PairSendScheduler.SendAsync(mode, direction, first, second); Initialize(id); var result = Find(id);
+            await PairSendScheduler.SendAsync(mode, direction, _ => SendLeg(id, true), _ => SendLeg(id, false)); Initialize(id); var result = Find(id);
             // If one leg filled and the other was never sent, the filled leg is closed so no
             // one-sided exposure stays open. Uncertain or partial legs are left pending for
             // reconciliation.
