@@ -32,20 +32,20 @@ internal static class LocalQuoteChecks
             new QuoteFields(100, 100), now, false);
         Diff(9);
         await strategy.TickAsync(settings, TimeSpan.Zero);
-        Nz(session.Pairs.Count == 0 && session.StrategyQuotes.Count == 1, "低于门槛不应开仓");
+        Require(session.Pairs.Count == 0 && session.StrategyQuotes.Count == 1, "低于门槛不应开仓");
         // A gap of 12 clears the threshold of 10, but the cached 9 still blocks entry, so every
         // cached quote must pass.
         Diff(12);
         await strategy.TickAsync(settings, TimeSpan.Zero);
-        Nz(session.Pairs.Count == 0 && session.StrategyQuotes.Count == 2, "不能只检查最后一个报价");
+        Require(session.Pairs.Count == 0 && session.StrategyQuotes.Count == 2, "不能只检查最后一个报价");
         // Repeating the same quote must not add a cache entry.
         Diff(12);
         await strategy.TickAsync(settings, TimeSpan.Zero);
-        Nz(session.StrategyQuotes.Count == 2 && session.Pairs.Count == 0, "未变化的报价不应填满或替换缓存");
+        Require(session.StrategyQuotes.Count == 2 && session.Pairs.Count == 0, "未变化的报价不应填满或替换缓存");
         // A gap of 12.5 is a new quote, so it pushes out the 9 and leaves two passing quotes.
         Diff(12.5);
         await strategy.TickAsync(settings, TimeSpan.Zero);
-        Nz(session.Pairs.Count == 1, "旧报价移出且连续满足后应进单");
+        Require(session.Pairs.Count == 1, "旧报价移出且连续满足后应进单");
         var widths = settings.Copy();
         widths.DataFluctuation = 2;
         widths.HostSpread = .5m;
@@ -57,24 +57,24 @@ internal static class LocalQuoteChecks
         wideSession.UseQuotes(new QuoteFields(101, 102), new QuoteFields(100, 100), now, false);
         wideSession.UseQuotes(new QuoteFields(101, 101.1), new QuoteFields(100, 100), now, false);
         await wideStrategy.TickAsync(widths, TimeSpan.Zero);
-        Nz(wideSession.Pairs.Count == 0 && wideStrategy.Status.Contains("超限"), "缓存里的旧超限点差仍应阻止进单");
+        Require(wideSession.Pairs.Count == 0 && wideStrategy.Status.Contains("超限"), "缓存里的旧超限点差仍应阻止进单");
         // This third quote pushes the wide spread out of the two-slot cache.
         wideSession.UseQuotes(new QuoteFields(101.01, 101.11), new QuoteFields(100, 100), now, false);
         await wideStrategy.TickAsync(widths, TimeSpan.Zero);
-        Nz(wideSession.Pairs.Count == 1, "旧超限点差移出后应恢复");
+        Require(wideSession.Pairs.Count == 1, "旧超限点差移出后应恢复");
         wideSession.UseQuotes(new QuoteFields(101, 102), new QuoteFields(100, 100), now, false);
-        Nz((await wideSession.CloseAsync(wideSession.Pairs[0], false)).Contains("超限") && !wideSession.Pairs[0].Closed, "手动平仓应使用相同缓存点差检查");
+        Require((await wideSession.CloseAsync(wideSession.Pairs[0], false)).Contains("超限") && !wideSession.Pairs[0].Closed, "手动平仓应使用相同缓存点差检查");
         // Two narrow quotes are needed to flush the wide one before closing can succeed.
         wideSession.UseQuotes(new QuoteFields(101.02, 101.12), new QuoteFields(100, 100), now, false);
         wideSession.UseQuotes(new QuoteFields(101.03, 101.13), new QuoteFields(100, 100), now, false);
-        Nz((await wideSession.CloseAsync(wideSession.Pairs[0], false)).Contains("双边模拟平仓") && wideSession.Pairs[0].Closed, "缓存点差恢复后未能正常平仓");
+        Require((await wideSession.CloseAsync(wideSession.Pairs[0], false)).Contains("双边模拟平仓") && wideSession.Pairs[0].Closed, "缓存点差恢复后未能正常平仓");
         var e = settings.Copy();
         // Zero capacity records nothing, so there is never history that could satisfy the gate.
         e.DataFluctuation = 0;
         var empty = new SimulationSession(e, () => now);
         empty.UseQuotes(new QuoteFields(101, 101), new QuoteFields(100, 100), now, false);
         await new LocalAutomaticStrategy(empty, () => now).TickAsync(e, TimeSpan.Zero);
-        Nz(empty.StrategyQuotes.Count == 0 && empty.Pairs.Count == 0, "缓存条数0不应绕过历史门控");
+        Require(empty.StrategyQuotes.Count == 0 && empty.Pairs.Count == 0, "缓存条数0不应绕过历史门控");
         var f = settings.Copy();
         f.DataFluctuation = 1.5m;
         // The catch does not take the check's own exception, so a missing rejection fails the run.
@@ -83,12 +83,12 @@ internal static class LocalQuoteChecks
         i.HedgeSymbol = "OTHER";
         // A new hedge symbol must clear the quote history.
         session.ApplySettings(i);
-        Nz(session.StrategyQuotes.Count == 0, "切换报价来源后不能沿用旧历史");
+        Require(session.StrategyQuotes.Count == 0, "切换报价来源后不能沿用旧历史");
         // Feeding the same prices again must be recorded as the first quote of the new source.
         session.UseQuotes(session.HostQuote, session.HedgeQuote, now, false);
-        Nz(session.StrategyQuotes.Count == 1, "新来源相同价格也应重新记录首条报价");
+        Require(session.StrategyQuotes.Count == 1, "新来源相同价格也应重新记录首条报价");
     }
-    internal static void Nz(bool ok, string message)
+    internal static void Require(bool ok, string message)
     {
         if (!ok) throw new InvalidOperationException("报价缓存: " + message);
     }
