@@ -68,21 +68,21 @@ internal static class LocalQuoteChecks
         wideSession.UseQuotes(new QuoteFields(101.02, 101.12), new QuoteFields(100, 100), now, false);
         wideSession.UseQuotes(new QuoteFields(101.03, 101.13), new QuoteFields(100, 100), now, false);
         Require((await wideSession.CloseAsync(wideSession.Pairs[0], false)).Contains("双边模拟平仓") && wideSession.Pairs[0].Closed, "缓存点差恢复后未能正常平仓");
-        var e = settings.Copy();
+        var zeroCapacity = settings.Copy();
         // Zero capacity records nothing, so there is never history that could satisfy the gate.
-        e.DataFluctuation = 0;
-        var empty = new SimulationSession(e, () => now);
+        zeroCapacity.DataFluctuation = 0;
+        var empty = new SimulationSession(zeroCapacity, () => now);
         empty.UseQuotes(new QuoteFields(101, 101), new QuoteFields(100, 100), now, false);
-        await new LocalAutomaticStrategy(empty, () => now).TickAsync(e, TimeSpan.Zero);
+        await new LocalAutomaticStrategy(empty, () => now).TickAsync(zeroCapacity, TimeSpan.Zero);
         Require(empty.StrategyQuotes.Count == 0 && empty.Pairs.Count == 0, "缓存条数0不应绕过历史门控");
-        var f = settings.Copy();
-        f.DataFluctuation = 1.5m;
+        var fractional = settings.Copy();
+        fractional.DataFluctuation = 1.5m;
         // The catch does not take the check's own exception, so a missing rejection fails the run.
-        try { new SimulationSession(f); throw new InvalidOperationException("非整数缓存未拒绝"); } catch (InvalidDataException) { }
-        var i = settings.Copy();
-        i.HedgeSymbol = "OTHER";
+        try { new SimulationSession(fractional); throw new InvalidOperationException("非整数缓存未拒绝"); } catch (InvalidDataException) { }
+        var otherHedge = settings.Copy();
+        otherHedge.HedgeSymbol = "OTHER";
         // A new hedge symbol must clear the quote history.
-        session.ApplySettings(i);
+        session.ApplySettings(otherHedge);
         Require(session.StrategyQuotes.Count == 0, "切换报价来源后不能沿用旧历史");
         // Feeding the same prices again must be recorded as the first quote of the new source.
         session.UseQuotes(session.HostQuote, session.HedgeQuote, now, false);
