@@ -164,7 +164,7 @@ internal sealed class SimulationSession : ITradingSession
                 // 3 seconds. Any other outcome leaves the ticket in the recovery map without a
                 // queue item, so new opens stay blocked.
                 int? retry = result.RetryAfterSeconds ??
-                    (result.Outcome == RecoveryOutcome.Unavailable ? 3 : null);
+                    (result.Outcome == RecoveryOutcome.Unavailable ? RecoveryRetryPolicy.UnavailableDelaySeconds : null);
                 if (retry.HasValue)
                     recoveryQueue.Enqueue(new RecoveryQueueItem<RecoveryWork>(
                         item.Ticket,
