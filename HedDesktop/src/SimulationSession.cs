@@ -145,7 +145,7 @@ internal sealed class SimulationSession : ITradingSession
                     ticket,
                     LookupOpen,
                     () => work.Host ? HostAvailable : HedgeAvailable,
-                    (__, _) => Task.FromResult(TryClose(work.Order, work.Host)),
+                    (_, _) => Task.FromResult(TryClose(work.Order, work.Host)),
                     (_, _) => TryClose(work.Order, work.Host),
                     _ => ledger[item.Ticket],
                     delay),
