@@ -185,12 +185,12 @@ internal static class RealTickChecks
 
         // 先记录的Tick点差作为开盘价；批量合并必须保留它，
         // 并合入批量数据的极值和收盘价。
-        var directory = System.IO.Path.Combine(Path.GetTempPath(),
+        var directory = Path.Combine(Path.GetTempPath(),
             "hed-tick-candle-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(directory);
         try
         {
-            using var store = new SpreadHistoryStore(System.IO.Path.Combine(directory, "ticks.dat"));
+            using var store = new SpreadHistoryStore(Path.Combine(directory, "ticks.dat"));
             // The Id must use the same symbol:yyyyMMddHHmm minute key as the recorded tick, so the
             // batch candle merges into it instead of adding a second candle.
             store.Record("tick", now, new SpreadFields(2, 3));
