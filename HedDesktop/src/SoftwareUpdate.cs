@@ -65,7 +65,7 @@ internal static class SoftwareUpdate
     internal static void CheckPolicy()
     {
         var release = new Release(true, "26.12.02", "https://hed.vendor.example/downloads/Evtetor-Hedge-26.12.02.zip");
-        if (SelectRelease(release, "26.12.01")?.Item1 != "26.12.02" || SelectRelease(release with { Enabled = false }, "26.12.01") is not null ||
+        if (SelectRelease(release, "26.12.01")?.Version != "26.12.02" || SelectRelease(release with { Enabled = false }, "26.12.01") is not null ||
             SelectRelease(release with { LatestVersion = "26.12.01" }, "26.12.01") is not null || SelectRelease(release, "26.12.03") is not null)
             throw new InvalidOperationException("自动更新版本判断错误。");
         // Only rejecting the foreign host counts as success. Any other outcome falls through to
