@@ -8,9 +8,9 @@ public long Magic{get;init;}
 public string Comment{get;init;}=""; public double ComponentTotal=>Profit+Swap+Commission+Fee;
 public DateTime? RecordTime=>CloseTime??OpenTime;
 public string TypeText=>Kind switch{0=>"买",1=>"卖",2=>"买入限价",3=>"卖出限价",4=>"买入止损",5=>"卖出止损",6=>"买入止损限价",7=>"卖出止损限价",8=>"对向平仓",100=>"余额变动",101=>"信用变动",_=>$"类型 {Kind}"};
-public static BrokerOrderRow From(mtapi.mt5.Order order,decimal user,string currency,bool opened){var time = Time(order.OpenTime);
+public static BrokerOrderRow From(mtapi.mt5.Order order,decimal user,string currency,bool opened){
 double lots=!opened&&order.CloseLots>0?order.CloseLots:order.Lots;
-return Validate(new BrokerOrderRow(1,user,order.Ticket,order.Symbol??"",(int)order.OrderType,lots,time,order.OpenPrice,opened?null:Time(order.CloseTime),order.ClosePrice,order.Profit,order.Swap,order.Commission,order.Fee,currency,order.State.ToString()){Magic=order.ExpertId,Comment=order.Comment??""});}
+return Validate(new BrokerOrderRow(1,user,order.Ticket,order.Symbol??"",(int)order.OrderType,lots,Time(order.OpenTime),order.OpenPrice,opened?null:Time(order.CloseTime),order.ClosePrice,order.Profit,order.Swap,order.Commission,order.Fee,currency,order.State.ToString()){Magic=order.ExpertId,Comment=order.Comment??""});}
 public static BrokerOrderRow From(TradingAPI.MT4Server.Order order,decimal user,string currency,bool opened){
 // MT4 types 6 and 7 become 100 and 101 so TypeText gives them the same labels as the other
 // platform's codes 100 and 101; other values pass through.
