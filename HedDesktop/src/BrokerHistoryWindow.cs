@@ -1,5 +1,3 @@
-using mtapi.mt5;
-using TradingAPI.MT4Server;
 using System.Globalization;
 
 namespace HedDesktop;

@@ -1,7 +1,3 @@
-using System.Data;
-using mtapi.mt5;
-using TradingAPI.MT4Server;
-
 namespace HedDesktop;
 internal sealed record BrokerOrderRow(int Platform,decimal UserId,long Ticket,string Symbol,int Kind,double Lots,DateTime? OpenTime,double OpenPrice,DateTime? CloseTime,double ClosePrice,double Profit,double Swap,double Commission,double Fee,string Currency,string State){
 public long Magic{get;init;}

@@ -1,6 +1,3 @@
-using System.Net.Sockets;
-using System.Security.Cryptography;
-using System.Text.Json;
 using RecoveredHed.Core;
 namespace HedDesktop;
 /// <summary>
