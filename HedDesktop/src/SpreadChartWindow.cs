@@ -11,7 +11,7 @@ internal sealed class SpreadChartWindow : HedDialog
     private readonly HScrollBar scroll = new() { Dock = DockStyle.Bottom, Height = 18, Minimum = 0 };
     private readonly Label description = Label(EvtetorApplication.ProductName, 0, 0);
     private readonly Func<DateTime, List<SpreadCandle>> load;
-    private readonly System.Windows.Forms.Timer refresh = new() { Interval = 3000 };
+    private readonly System.Windows.Forms.Timer refreshTimer = new() { Interval = 3000 };
     private List<SpreadCandle> candles = [];
     private int visibleCount = 80;
     public SpreadChartWindow(Func<DateTime, List<SpreadCandle>> load) : base(EvtetorApplication.ProductName)
@@ -36,10 +36,10 @@ internal sealed class SpreadChartWindow : HedDialog
         scroll.ValueChanged += (_, _) => UpdatePanels();
         date.ValueChanged += Refresh;
         // Only today's data can still grow, so past dates are not reloaded.
-        this.refresh.Tick += (_, _) => { if (date.Value.Date == DateTime.Today) Reload(); };
-        FormClosed += (_, _) => this.refresh.Dispose();
+        refreshTimer.Tick += (_, _) => { if (date.Value.Date == DateTime.Today) Reload(); };
+        FormClosed += (_, _) => refreshTimer.Dispose();
         Reload();
-        this.refresh.Start();
+        refreshTimer.Start();
         // The two charts share the height left between the header and the scroll bar.
         var charts = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 2, RowStyles = { new(SizeType.Percent, 50), new(SizeType.Percent, 50) } };
         ask.Dock = bid.Dock = DockStyle.Fill; description.Dock = DockStyle.Bottom; charts.Controls.Add(ask); charts.Controls.Add(bid);
