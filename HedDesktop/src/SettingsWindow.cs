@@ -21,7 +21,7 @@ internal sealed class SettingsWindow : HedDialog
         {
             Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 2
         };
-        // The label column is a fixed 236 px and the field column takes the rest.
+        // The left column of fields is a fixed 236 px and the advanced column takes the rest.
         layout.ColumnStyles.Add(new(SizeType.Absolute, 236));
         layout.ColumnStyles.Add(new(SizeType.Percent, 100));
         layout.RowStyles.Add(new(SizeType.Percent, 100));
