@@ -155,7 +155,7 @@ sealed class MainWindow : Form
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or LiteDB.LiteException)
         { startupError = "点差历史记录不可用 · " + ex.Message; }
 
-        Text = "zalmenia";
+        Text = EvtetorApplication.ProductName;
         Font = new Font("Microsoft YaHei UI", 9F);
         StartPosition = FormStartPosition.CenterScreen;
         ClientSize = new Size(1024, 550);
@@ -177,7 +177,7 @@ sealed class MainWindow : Form
         buttons.Controls.Add(TitleButton("×", Close));
         title.Controls.Add(buttons);
         FlowLayoutPanel left = new() { Dock = DockStyle.Fill, WrapContents = false, Padding = new Padding(2, 3, 0, 0) };
-        Label titleLabel = new() { Text = "zalmenia", AutoSize = true, Padding = new Padding(0, 3, 0, 0) };
+        Label titleLabel = new() { Text = EvtetorApplication.ProductName, AutoSize = true, Padding = new Padding(0, 3, 0, 0) };
         titleLabel.DoubleClick += (_, _) => WindowState = WindowState == FormWindowState.Maximized
             ? FormWindowState.Normal : FormWindowState.Maximized;
         left.Controls.Add(titleLabel);
@@ -185,9 +185,9 @@ sealed class MainWindow : Form
         quoteBadge = Badge("实际Tick", Color.FromArgb(240, 106, 83));
         left.Controls.Add(modeBadge);
         left.Controls.Add(quoteBadge);
-        Button config = SmallButton("配置", Color.Transparent, Color.FromArgb(70, 76, 92));
+        Button config = SmallButton("配置", Color.Transparent, EvtetorApplication.Ink);
         config.Click += (_, _) => ShowSettings();
-        Button history = SmallButton("历史", Color.Transparent, Color.FromArgb(70, 76, 92));
+        Button history = SmallButton("历史", Color.Transparent, EvtetorApplication.Ink);
         history.Click += (_, _) => ShowHistory();
         Button activationCenter = SmallButton("授权中心", Color.White, Color.Magenta);
         activationCenter.Click += (_, _) =>
@@ -361,7 +361,7 @@ sealed class MainWindow : Form
             stopIcon.Dispose();
         };
         ContextMenuStrip management = new() { ShowItemToolTips = true };
-        Button manageButton = SmallButton("管理", Color.Transparent, Color.FromArgb(70, 76, 92));
+        Button manageButton = SmallButton("管理", Color.Transparent, EvtetorApplication.Ink);
         manageButton.Click += (_, _) => management.Show(
             manageButton, new Point(0, manageButton.Height));
         left.Controls.Add(manageButton);

@@ -41,7 +41,7 @@ internal static class Program
         if (instance is null)
         {
             if (!SingleInstanceLease.SignalExisting(EditionStorage.DataDirectory))
-                MessageBox.Show("顺水鱼对冲已运行，请切换到已打开的窗口。", "zalmenia");
+                MessageBox.Show("顺水鱼对冲已运行，请切换到已打开的窗口。", EvtetorApplication.ProductName);
             return;
         }
         if (LicenseRuntime.Required)
